@@ -1,0 +1,10 @@
+namespace Daldelia.MyTypes
+{
+    /// <summary>
+    /// No access modifier, so it is visible only within this assembly.
+    /// </summary>
+    interface IMultilingual
+    {
+        void Translate();
+    }
+}

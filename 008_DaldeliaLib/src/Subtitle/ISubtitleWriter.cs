@@ -1,0 +1,13 @@
+using System.IO;
+
+namespace Daldelia.Lib.Subtitle
+{
+    /// <summary>
+    /// Writes dialogs in some subtitle format to the given writer; returns false when nothing could
+    /// be written.
+    /// </summary>
+    public interface ISubtitleWriter
+    {
+        bool Write(SubtitleDialog[] dialogs, double fps, StreamWriter stream);
+    }
+}
