@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Daldelia.Plugins.Core;
 using System.Data;
 using Daldelia.Plugins.Admin.SC;
+using Daldelia.Common.Types;
 
 namespace Daldelia.Plugins.Admin
 {
@@ -194,7 +195,7 @@ namespace Daldelia.Plugins.Admin
             if (dataRow == null) return;
 
             // Only the first selected row's ID is passed on.
-            Events.OnSendMessage("FrmDetails", new object[] { dataRow.Row["ID_Subtitle"] });
+            Daldelia.Plugins.Core.Events.OnSendMessage("FrmDetails", new object[] { dataRow.Row["ID_Subtitle"] });
         }
 
         private void btnSearchClear_Click(object sender, EventArgs e)
