@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Daldelia.Plugins.SubtitleProvider.Types;
 
@@ -73,6 +76,67 @@ namespace Daldelia.Plugins.SubtitleProvider
             }
 
             return string.Empty;
+        }
+
+        protected static string GetFilterScalar(SearchFilter[] filter, Type t, string format)
+        {
+            SearchFilter[] result = GetFilter(filter, t);
+            if (result.Length > 0)
+            {
+                return result[0].ToString(format);
+            }
+
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// The wait the SubtitleMaxWait filter asks for, in milliseconds; null when there is none.
+        /// </summary>
+        protected static int? GetTimeout(SearchFilter[] filter)
+        {
+            SearchFilter[] result = GetFilter(filter, typeof(SubtitleMaxWait));
+            if (result.Length > 0)
+            {
+                return ((SubtitleMaxWait)result[0]).Miliseconds;
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// A title as query text: apostrophes are dropped, other punctuation becomes a space, and
+        /// runs of spaces become one. "Grey's Anatomy: Part II" gives "Greys Anatomy Part II".
+        /// </summary>
+        protected static string NormalizeTitle(string title)
+        {
+            if (string.IsNullOrEmpty(title))
+            {
+                return string.Empty;
+            }
+
+            title = Regex.Replace(title, @"['`]", string.Empty);
+            return Regex.Replace(title, @"[\W_]+", " ").Trim();
+        }
+
+        /// <summary>
+        /// The text of an HTML fragment: tags are removed and entities decoded.
+        /// </summary>
+        protected static string CleanHtml(string html)
+        {
+            if (string.IsNullOrEmpty(html))
+            {
+                return string.Empty;
+            }
+
+            return WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", string.Empty)).Trim();
+        }
+
+        /// <summary>
+        /// The built-in providers ship no logo.
+        /// </summary>
+        public Image Logo
+        {
+            get { return null; }
         }
 
         protected class LanguageMapperUtility

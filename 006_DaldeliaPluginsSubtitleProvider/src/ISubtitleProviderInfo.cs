@@ -29,5 +29,10 @@ namespace Daldelia.Plugins.SubtitleProvider
         /// 1.10 is newer than 1.9.
         /// </summary>
         System.Version Version { get; }
+
+        /// <summary>
+        /// The service this provider reads.
+        /// </summary>
+        Types.SubtitleProvider Provider { get; }
 	}
 }

@@ -25,7 +25,7 @@ namespace Daldelia.Plugins.SubtitleProvider
                         string fn = Path.GetFileName(fp);
                         if (string.Compare(fn, "Daldelia.Plugins.SubtitleProvider.BuiltIn.dll", true) == 0)
                         {
-                            string userFp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), string.Format(@"Daldelia\Plugins\{0}", fn));
+                            string userFp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Daldelia", "Plugins", fn);
                             if (File.Exists(userFp))
                             {
                                 Version fpV;
@@ -144,7 +144,7 @@ namespace Daldelia.Plugins.SubtitleProvider
                     }
 
                     // eventually check for updates
-                    string updatedPluginDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), string.Format(@"Daldelia\Plugins"));
+                    string updatedPluginDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Daldelia", "Plugins");
                     if (!Directory.Exists(updatedPluginDir))
                     {
                         Directory.CreateDirectory(updatedPluginDir);
@@ -211,6 +211,19 @@ namespace Daldelia.Plugins.SubtitleProvider
                 {
                 }
             }
+        }
+
+        /// <summary>
+        /// Writes a plug-in's log line to the trace listeners the host sets up.
+        /// </summary>
+        public static void OnLogEvent(Types.LogLevel level, string message)
+        {
+            Trace.WriteLine(string.Format("{0}: {1}", level, message), "Daldelia.Plugins.SubtitleProvider");
+        }
+
+        public static void OnLogExceptionEvent(Type source, string context, Exception ex)
+        {
+            OnLogEvent(Types.LogLevel.Exception, string.Format("{0}.{1}: {2}", source.Name, context, ex));
         }
 
         static Dictionary<string, Type[]> _dictDirTypes = new Dictionary<string, Type[]>();
@@ -350,6 +363,22 @@ namespace Daldelia.Plugins.SubtitleProvider
             }
         }
 
+        /// <summary>
+        /// All plug-ins of the folder: those the saved order names ("Name=1;Name=0;") first, in that
+        /// order, the others after them by popularity.
+        /// </summary>
+        public static Type[] GetAllPlugins(string dir, string order)
+        {
+            Type[] types = GetAllPlugins(dir);
+            if (types == null)
+            {
+                return null;
+            }
+
+            List<string> names = (order ?? string.Empty).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(e => e.Split('=')[0].Trim()).ToList();
+            return types.OrderBy(t => names.Contains(t.Name) ? names.IndexOf(t.Name) : names.Count).ToArray();
+        }
+
         public static Type[] GetPlugins(string dir, string setting)
         {
             Type[] availTypes = GetAllPlugins(dir);
@@ -372,8 +401,17 @@ namespace Daldelia.Plugins.SubtitleProvider
 
             List<Type> m = new List<Type>();
 
-            foreach (string pkgName in strPlugins)
+            foreach (string entry in strPlugins)
             {
+                // The settings page saves "Name=1;" for an enabled plug-in and "Name=0;" for a
+                // disabled one.
+                string[] nameFlag = entry.Split('=');
+                if (nameFlag.Length > 1 && nameFlag[1].Trim() == "0")
+                {
+                    continue;
+                }
+
+                string pkgName = nameFlag[0].Trim();
                 foreach (Type type in availTypes)
                 {
                     if (type.Name == pkgName)

@@ -2,6 +2,13 @@ namespace Daldelia.Plugins.SubtitleProvider.Types
 {
     public abstract class SearchFilter
     {
+        /// <summary>
+        /// The filter's value as query text; a filter that gives no text overrides it.
+        /// </summary>
+        public virtual string ToString(string format)
+        {
+            return ToString();
+        }
     }
     public class SearchFilterLanguage : SearchFilter
     {

@@ -148,6 +148,16 @@ namespace Daldelia.Plugins.SubtitleProvider.Types
         public bool IsPublishDateSet { get { return PublishDate >= MinPublishDate; } }
 
         /// <summary>
+        /// How many times the subtitle was downloaded, where the provider tells it.
+        /// </summary>
+        public int? Downloads { get; set; }
+
+        /// <summary>
+        /// The subtitle's rating from 1 to 5, where the provider tells it.
+        /// </summary>
+        public float? Rating { get; set; }
+
+        /// <summary>
         /// This is a place on the SubtitleInfo object where a third party plugin can keep some
         /// information for later and internal usage. The SubtitleProvider interface or the
         /// libray that the object was originally obtained from is not intended to use this field

@@ -9,6 +9,10 @@ namespace Daldelia.Plugins.SubtitleProvider.Types
         /// As the zero member, Direct is this enum's default value.
         /// </summary>
         Direct,
-        Indirect
+        Indirect,
+        // The names the built-in providers use; each of them downloads the file directly.
+        File = Direct,
+        Subtitle = Direct,
+        DirectDownload = Direct
     }
 }
