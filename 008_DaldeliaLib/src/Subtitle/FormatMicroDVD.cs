@@ -33,14 +33,14 @@ namespace Daldelia.Lib.Subtitle
                 if (mc.Count == 1)
                 {
                     float beginFloat = float.Parse(mc[0].Groups["begin"].Value);
-                    // An fps of zero divides to infinity, which makes TimeSpan.FromSeconds throw.
-                    if (beginFloat >= 0 && fps >= 0)
+                    // Without a positive fps the time stays at zero.
+                    if (beginFloat >= 0 && fps > 0)
                     {
                         begin = TimeSpan.FromSeconds(beginFloat / fps);
                     }
 
                     float endFloat = float.Parse(mc[0].Groups["end"].Value);
-                    if (endFloat >= 0 && fps >= 0)
+                    if (endFloat >= 0 && fps > 0)
                     {
                         end = TimeSpan.FromSeconds(endFloat / fps);
                     }

@@ -8,6 +8,9 @@ namespace Daldelia.Lib.Subtitle
     /// </summary>
     public interface ISubtitleWriter
     {
+        /// <summary>
+        /// Writes dialogs to a stream; fps converts times back to frames where the format needs it.
+        /// </summary>
         bool Write(SubtitleDialog[] dialogs, double fps, StreamWriter stream);
     }
 }
