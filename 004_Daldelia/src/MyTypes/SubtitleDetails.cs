@@ -1,4 +1,4 @@
-using Daldelia.Controls.SuperListItem;
+using static Daldelia.Controls.SuperListItem;
 using Daldelia.Plugins.SubtitleProvider;
 using Daldelia.Plugins.SubtitleProvider.Types;
 using Daldelia.Types;

@@ -1,5 +1,5 @@
 using System;
-using Daldelia.Controls.SuperListItem;
+using static Daldelia.Controls.SuperListItem;
 using Daldelia.Plugins.SubtitleProvider.Types;
 using Daldelia.Types;
 

@@ -1249,7 +1249,7 @@ namespace Daldelia.MyUtility
                 {
                     codepage = Encoding.UTF8.CodePage;
                 }
-                else if (SettingsProvider.Properties.SubtitleEncoding == Types.MySubtitleEncoding.Default)
+                else if (SettingsProvider.Properties.SubtitleEncoding == Types.MySubtitleEncoding.Ansi)
                 {
                     codepage = Encoding.Default.CodePage;
                 }

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Threading;
 using System.IO;
 using Daldelia.Types;
-using AppEvents;
+using static Daldelia.AppEvents;
 using Daldelia.WPF;
-using Daldelia.WPF.DialogBatchSearch;
+using static Daldelia.WPF.DialogBatchSearch;
 
 namespace Daldelia.MyUtility
 {

@@ -45,7 +45,7 @@ namespace Daldelia.MyUtility {
         /// <param name="filePath">Full file path of video file</param>
         /// <param name="hash">Optional hash for the file. If this parameter is supplied then client must ensure that passed hash matches to passed filePath</param>
         /// <returns>Video details for the file</returns>
-        internal static async System.Threading.Tasks.Task<Daldelia.MyTypes.VideoDetails> GetVideoDetailsAsync(string filePath, string hash = null, bool isCallerAsync = false) {
+        internal static async System.Threading.Tasks.Task<Daldelia.MyTypes.VideoDetails> GetVideoDetailsAsync(string filePath, string hash, bool isCallerAsync) {
             // Returns null for a blank path, a missing file or a hash that cannot be computed.
             if (string.IsNullOrWhiteSpace(filePath)) {
                 return null;

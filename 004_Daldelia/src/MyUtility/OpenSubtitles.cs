@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Xml;
+using Daldelia.Plugins.SubtitleProvider.BuiltIn.Utility;
 using Daldelia.Types;
 
 namespace Daldelia.MyUtility
@@ -99,7 +100,7 @@ namespace Daldelia.MyUtility
 
             string im = GetXmlRpcResponseValue(response, "MovieImdbID");
 
-            im = Daldelia.WPF.Globals.TryGetImdbId(im);
+            im = Globals.TryGetImdbId(im);
 
             if (!string.IsNullOrWhiteSpace(im))
             {

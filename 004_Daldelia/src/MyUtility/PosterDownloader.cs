@@ -5,7 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Drawing.Imaging;
 using Daldelia.Types;
-using ClientManager;
+using static Daldelia.MyUtility.ClientManager;
 
 namespace Daldelia.MyUtility
 {
@@ -76,7 +76,7 @@ namespace Daldelia.MyUtility
                 }
 
                 client = new MyWebClient();            
-                DaldeliaServerProxy.AutoInitWebClientWithFriendlyUserAgent(client);    
+                DaldeliaServerProxy.AutoInitWebClientWithFriendlyUserAgent(client, false);    
                 client.DownloadStringCompleted += client_DownloadStringCompleted;
                 // The handler travels as UserState through both downloads. The same client is
                 // reused for the image and disposed after the second step or on any failure.

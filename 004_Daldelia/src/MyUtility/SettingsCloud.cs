@@ -31,7 +31,7 @@ namespace Daldelia.MyUtility
 
             Debug(context, "WaitingLock");
 
-            lock (_values.SyncRoot)
+            lock (((System.Collections.ICollection)_values).SyncRoot)
             {
                 // This is tested under the lock, so saves that run at the same time send the data
                 // only once.
@@ -48,7 +48,7 @@ namespace Daldelia.MyUtility
                 });
 
                 Debug(context, "Saving");
-                Daldelia.WPF.Globals.DaldeliaServerProxyInstance.SaveCloudSync(content);
+                Globals.DaldeliaServerProxyInstance.SaveCloudSync(content);
                 Debug(context, "Saved");
                 // The flag is cleared only after SaveCloudSync returns. If it throws, the change
                 // stays pending for the next save.

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using Daldelia.Types;
 using System.IO;
 using System.Threading.Tasks;
-using ClientManager;
+using static Daldelia.MyUtility.ClientManager;
 
 namespace Daldelia.MyUtility
 {
@@ -66,7 +66,7 @@ namespace Daldelia.MyUtility
 
         private void WriteDebug(string msg)
         {
-            Daldelia.WPF.Globals.Instance.Events.OnDebugMessage(msg);
+            Globals.Instance.Events.OnDebugMessage(msg);
         }
 
         public async Task LoadAsync(object context)
@@ -156,7 +156,7 @@ namespace Daldelia.MyUtility
             {
                 // parse error ? :
                 SaveReady = true;
-                Daldelia.WPF.Globals.Instance.Events.OnLoadSettingsError(false, "ParseError");
+                Globals.Instance.Events.OnLoadSettingsError(false, "ParseError");
             }            
         }       
     }

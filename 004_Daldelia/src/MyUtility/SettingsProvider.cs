@@ -1150,6 +1150,15 @@ namespace Daldelia.MyUtility
                 set { SetLocal("ThirdPartySessionId", value); }
             }
 
+            /// <summary>
+            /// The Daldelia service's host (host[:port]); empty means the default host.
+            /// </summary>
+            public static string ConnectionArgs
+            {
+                get { return GetLocal("ConnectionArgs", string.Empty); }
+                set { SetLocal("ConnectionArgs", value); }
+            }
+
             private static Guid? _localId;
             /// <summary>
             /// This is unique local identity, as opposed to app environment ID (ie. local user os identity)

@@ -5,7 +5,7 @@ using Daldelia.Plugins.SubtitleProvider;
 using Daldelia.Types;
 using Daldelia.MyTypes;
 using Daldelia.Plugins.SubtitleProvider.Types;
-using Daldelia.Controls.SuperListItem;
+using static Daldelia.Controls.SuperListItem;
 
 // ReSharper disable CheckNamespace
 

@@ -618,7 +618,7 @@ namespace Daldelia.MyUtility
                 return SettingDefaultFallbackDownloadDir;
             }
             // Make sure user select folder
-            else if (SettingDownloadLocation == DownloadLocation.AlwaysAskUser)
+            else if (SettingDownloadLocation == DownloadLocation.AlwaysChosenByUser)
             {
                 isDir = false;
                 // could throw exception file not provided, that is wanted 

@@ -11,7 +11,7 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 
 namespace Daldelia.MyUtility
 {
-    internal class WpfUtility
+    internal static class WpfUtility
     {
         #region Fields
 
@@ -27,7 +27,7 @@ namespace Daldelia.MyUtility
         /// Queued asynchronously on the element's dispatcher, like SetVisibilityAsync, so it may
         /// run after this returns.
         /// </summary>
-        internal static void SetVisibility(UIElement el, Visibility visibility)
+        internal static void SetVisibility(this UIElement el, Visibility visibility)
         {
             if (el == null)
             {
@@ -81,7 +81,7 @@ namespace Daldelia.MyUtility
             });
         }
 
-        internal static void SetText(ContentControl el, string text)
+        internal static void SetText(this ContentControl el, string text)
         {
             if (el == null)
             {

@@ -275,11 +275,16 @@ namespace Daldelia.WPF
                 dispatchAction();
         }
 
-        // Sets dialog title text and optional right title controls.
-        protected void SetTitle(string title, UIElement rightTitleControls = null, Boolean autoHideRightControls = true)
+        // Sets dialog title text and optional right title controls; eFont and eCenter set the title's font and
+        // centre it, and the message under the dialog is cleared unless preserveLabelContent.
+        protected void SetTitle(string title, UIElement rightTitleControls = null, Boolean autoHideRightControls = true,
+            System.Windows.Media.FontFamily eFont = null, bool eCenter = false, bool preserveLabelContent = false)
         {
             if (Wnd == null)
                 return;
+
+            if (!preserveLabelContent)
+                Wnd.HideMessage();
 
             // Runs synchronously on the UI thread, which is why the nested helpers are called with
             // dispatch false.
@@ -287,7 +292,12 @@ namespace Daldelia.WPF
             {
                 var el = Wnd.FindName("DialogTitle") as TextBlock;
                 if (el != null)
+                {
                     el.Text = title;
+                    if (eFont != null)
+                        el.FontFamily = eFont;
+                    el.TextAlignment = eCenter ? TextAlignment.Center : TextAlignment.Left;
+                }
 
                 // Clearing before adding makes new controls replace the old ones. With
                 // autoHideRightControls false, they are appended to whatever is already there.

@@ -8,7 +8,6 @@ using System.IO;
 using Microsoft.Win32;
 using Daldelia.MyUtility;
 using Daldelia.MyTypes;
-using Daldelia.Properties;
 using System.Windows.Shell;
 using System.Diagnostics;
 using Style = System.Windows.Style;

@@ -1,5 +1,4 @@
 using MahApps.Metro.Controls;
-using Daldelia.MyForms;
 using Daldelia.MyTypes;
 using Daldelia.MyUtility;
 using System;
@@ -14,9 +13,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Daldelia.Types;
-using AppEvents;
+using static Daldelia.AppEvents;
 using System.Globalization;
-using Daldelia.ExceptionsS;
 
 namespace Daldelia.WPF
 {   

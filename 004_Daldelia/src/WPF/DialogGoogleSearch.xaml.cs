@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Daldelia.MyUtility;
-using Daldelia.MyUtility.ClientManager;
+using static Daldelia.MyUtility.ClientManager;
 
 namespace Daldelia.WPF
 {

@@ -167,7 +167,7 @@ namespace Daldelia.WPF
             DialogMessage.ShowError(title, sb.ToString());
         }
 
-        public static void ShowInfo(String msg, Action<DialogMessage> customOnShown, String title = null, Action okHandler = null, params object[] args)
+        public static void ShowInfo(String msg, Action<DialogMessage> customOnShown = null, String title = null, Action okHandler = null, params object[] args)
         {
             System.Threading.Tasks.Task.Factory.StartNew(() => { return; }).ContinueWith(t =>
                 {
@@ -198,7 +198,7 @@ namespace Daldelia.WPF
         /// <summary>
         /// msg may be null here, which hides the message text instead of formatting it.
         /// </summary>
-        public static void ShowQuestion(String title, String msg, Action<DialogMessage> customOnShown, Action okHandler, Action cancelHandler, Boolean showCancel = false, params object[] args)
+        public static void ShowQuestion(String title, String msg, Action<DialogMessage> customOnShown, Action okHandler, Action cancelHandler = null, Boolean showCancel = false, params object[] args)
         {
             System.Threading.Tasks.Task.Factory.StartNew(() => { return; }).ContinueWith(t =>
                 {

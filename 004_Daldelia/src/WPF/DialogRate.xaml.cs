@@ -52,7 +52,7 @@ namespace Daldelia.WPF
 		{
 			switch (message)
 			{
-				case InlineWindowTemplate.DialogMessage.Escape:
+				case InlineWindowTemplate.DialogMessage.KeyEscape:
 					OnBtn2Click();
 					return true;
 				default:

@@ -4,7 +4,7 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using Daldelia.MyUtility;
 using Daldelia.Types;
-using DialogGoogleSearch;
+using static Daldelia.WPF.DialogGoogleSearch;
 using System.Collections.Generic;
 using Daldelia.Types.Translation;
 

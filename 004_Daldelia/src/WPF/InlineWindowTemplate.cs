@@ -23,7 +23,7 @@ namespace Daldelia.WPF
     {
         internal enum DialogMessage : int
         {
-            KeyEsc,
+            KeyEscape,
             KeyEnter
         }
         #region Transition

@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using MahApps.Metro;
 using Microsoft.Win32;
 using Daldelia.MyUtility;
 using Daldelia.Types;

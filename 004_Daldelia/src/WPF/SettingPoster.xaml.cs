@@ -28,7 +28,7 @@ namespace Daldelia.WPF
             {
                 switch (Value)
                 {
-                    case PosterDownloadSetting.Never:
+                    case PosterDownloadSetting.None:
                         return "never";
                     case PosterDownloadSetting.Movies:
                         return "only for movies";

@@ -138,10 +138,7 @@ namespace Daldelia.WPF {
                                                                         DialogMessage.ShowInfo(
                                                                             string.Format
                                                                                 ("New version of Daldelia ({0}) was downloaded. It will be automatically installed when you restart application.",
-                                                                                 version),
-                                                                            owner: null,
-                                                                            title: _updateDialogTitle,
-                                                                            btn1_enabledDescription: null);
+                                                                                 version), title: _updateDialogTitle);
                                                                     },
                                                             out errorDesc);
             if (res != null)
@@ -153,31 +150,22 @@ namespace Daldelia.WPF {
                     string version = res.Substring("downloading;".Length);
                     DialogMessage.ShowInfo(
                         string.Format("Downloading new version of Daldelia ({0}).",
-                                      version),
-                        owner: null,
-                        title: _updateDialogTitle,
-                        btn1_enabledDescription: null);
+                                      version), title: _updateDialogTitle);
                 }
                 else
                 {
                     DialogMessage.ShowInfo(
                         string.Format("New version of Daldelia is available ({0}). It will be automatically installed when you restart Daldelia.",
-                                      res),
-                        owner: null,
-                        title: _updateDialogTitle,
-                        btn1_enabledDescription: null);
+                                      res), title: _updateDialogTitle);
                 }
             }
             else if (!string.IsNullOrWhiteSpace(errorDesc))
             {
-                DialogMessage.ShowErrorWithList(title: _updateDialogTitle, message: "Error while checking for updates.", errors: new[] {errorDesc});
+                DialogMessage.ShowErrorWithList(_updateDialogTitle, "Error while checking for updates.", errorDesc);
             }
             else
             {
-                DialogMessage.ShowInfo("Your current version of Daldelia is up to date.",
-                                       owner: null,
-                                       title: _updateDialogTitle,
-                                       btn1_enabledDescription: null);
+                DialogMessage.ShowInfo("Your current version of Daldelia is up to date.", title: _updateDialogTitle);
             }
 
             // Counterpart of the disable in btnCheckUpdates_Click; it runs after each of the

@@ -8,8 +8,7 @@ namespace Daldelia.WPF
     using Daldelia.MyTypes;
     using Daldelia.MyUtility;
     using Daldelia.Types;
-    using Daldelia.Utility.Data;
-    using Daldelia.Utility.Video;
+    using Utility.Video;
 
     using SubtitleLanguage = Daldelia.Types.SubtitleLanguage;
 

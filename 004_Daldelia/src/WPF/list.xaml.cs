@@ -17,7 +17,7 @@ using Daldelia.Types;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.IO;
-using Daldelia.Controls.SuperListItem;
+using static Daldelia.Controls.SuperListItem;
 
 namespace Daldelia.WPF
 {

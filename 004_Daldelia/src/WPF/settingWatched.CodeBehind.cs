@@ -11,9 +11,7 @@ namespace Daldelia.WPF
 
     using Daldelia.MyUtility;
     using Daldelia.Types;
-    using Daldelia.Types.FlagManager;
 
-    using Res = Daldelia.Properties.Resources;
     
 
 
