@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
 using Daldelia.Plugins.SubtitleProvider.Types;
 
 namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
@@ -24,7 +25,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
         /// </summary>
         private Dictionary<string, string> _dictDownloadUrl = new Dictionary<string, string>();
 
-        public SubtitleInfo[] Search(string title, SearchFilter[] filter, out string error)
+        public SubtitleBasicInfo[] Search(string title, SearchFilter[] filter, out string error)
         {
             error = null;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using System.Web;
 using Daldelia.Plugins.SubtitleProvider.Types;
 
 namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
@@ -21,7 +22,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
         /// <param name="filter">The filter.</param>
         /// <param name="error">The error.</param>
         /// <returns></returns>
-        public SubtitleInfo[] Search(string title, SearchFilter[] filter, out string error)
+        public SubtitleBasicInfo[] Search(string title, SearchFilter[] filter, out string error)
         {
             error = null;
 
@@ -30,7 +31,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 
             var subtitles = new List<SubtitleInfo>();
 
-            var ok = filter.OfType<SearchFilterLanguage>().Any(sfl => sfl.Language == Language.FR);
+            var ok = filter.OfType<SearchFilterLanguage>().Any(sfl => sfl.Language == Language.French);
 
             if (!ok)
                 return subtitles.ToArray();
@@ -109,7 +110,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
                         subtitle.Year = year;
 
                     subtitle.Releases = String.IsNullOrWhiteSpace(release) ? new string[] { } : new[] { release };
-                    subtitle.Language = Language.FR;
+                    subtitle.Language = Language.French;
                     subtitle.Publisher = "anonymous";
 
                     subtitles.Add(subtitle);

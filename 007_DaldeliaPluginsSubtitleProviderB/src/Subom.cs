@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
 using Daldelia.Plugins.SubtitleProvider.Types;
 
 namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
@@ -27,7 +28,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
         /// <param name="filter">The filter.</param>
         /// <param name="error">The error.</param>
         /// <returns></returns>
-        public SubtitleInfo[] Search(string title, SearchFilter[] filter, out string error)
+        public SubtitleBasicInfo[] Search(string title, SearchFilter[] filter, out string error)
         {
             error = null;
 
@@ -35,7 +36,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 
             // The search only runs when the caller asked for Chinese or Japanese. Any other
             // language set returns an empty array without any network call.
-            var ok = filter.OfType<SearchFilterLanguage>().Any(sfl => sfl.Language == Language.ZH_CN || sfl.Language == Language.JA);
+            var ok = filter.OfType<SearchFilterLanguage>().Any(sfl => sfl.Language == Language.Chinese || sfl.Language == Language.Japanese);
 
             if (!ok)
                 return subtitles.ToArray();
@@ -182,14 +183,14 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
                                         Language mainLanguage;
 
                                         // Only these exact labels map to a language. Traditional
-                                        // and simplified variants are all reported as ZH_CN.
+                                        // and simplified variants are all reported as Chinese.
                                         if (lang == "简" || lang == "繁" || lang == "中文" || lang == "繁體")
                                         {
-                                            mainLanguage = Language.ZH_CN;
+                                            mainLanguage = Language.Chinese;
                                         }
                                         else if (lang == "日本語" || lang == "日")
                                         {
-                                            mainLanguage = Language.JA;
+                                            mainLanguage = Language.Japanese;
                                         }
                                         else // skip it
                                         {

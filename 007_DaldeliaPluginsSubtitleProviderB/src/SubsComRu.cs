@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web;
 using Daldelia.Plugins.SubtitleProvider.Types;
 
 namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
@@ -36,7 +37,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
         /// <param name="filter">The filter.</param>
         /// <param name="error">The error.</param>
         /// <returns></returns>
-        public SubtitleInfo[] Search(string title, SearchFilter[] filter, out string error)
+        public SubtitleBasicInfo[] Search(string title, SearchFilter[] filter, out string error)
         {
             error = null;
 
@@ -44,7 +45,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 
             // Only Russian searches are served. The early exits below mean any season or episode
             // filter also returns empty, so only film searches reach the site.
-            var ok = filter.OfType<SearchFilterLanguage>().Any(sfl => sfl.Language == Language.RU);
+            var ok = filter.OfType<SearchFilterLanguage>().Any(sfl => sfl.Language == Language.Russian);
 
             if (!ok)
                 return subtitles.ToArray();
@@ -219,7 +220,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
                                 subtitle.Id = id; 
                                 subtitle.Title = t;
                                 subtitle.Releases = new string[] { }; // not provided
-                                subtitle.Language = Language.RU;
+                                subtitle.Language = Language.Russian;
                                 subtitle.Publisher = "Unknown";
 
                                 if (published.HasValue)

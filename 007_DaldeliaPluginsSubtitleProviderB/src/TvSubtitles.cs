@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
 using Daldelia.Plugins.SubtitleProvider.Types;
 using System.Security.Cryptography;
 using System.Globalization;
@@ -11,7 +12,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 {
 	public class TvSubtitles : BaseSubtitleProvider, ISubtitleProvider, ISubtitleProviderInfo
 	{
-		public SubtitleInfo[] Search(string title, SearchFilter[] filter, out string error)
+		public SubtitleBasicInfo[] Search(string title, SearchFilter[] filter, out string error)
 		{
 			error = null;
 			var s = GetFilterScalar(filter, typeof(SearchFilterSeason), null);
@@ -258,7 +259,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 			}
 			if (String.Compare(lang, "br", StringComparison.OrdinalIgnoreCase) == 0)
 			{
-				return Language.BrazilianPortuguese;
+				return Language.PortugueseBrazil;
 			}
 			if (String.Compare(lang, "ru", StringComparison.OrdinalIgnoreCase) == 0)
 			{
@@ -274,7 +275,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 			}
 			if (String.Compare(lang, "fi", StringComparison.OrdinalIgnoreCase) == 0)
 			{
-				return Language.Finish;
+				return Language.Finnish;
 			}
 			if (String.Compare(lang, "bg", StringComparison.OrdinalIgnoreCase) == 0)
 			{
@@ -344,7 +345,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 
 		public Types.SubtitleProvider Provider
 		{
-			get { return Types.SubtitleProvider.TVSubtitles; }
+			get { return Types.SubtitleProvider.TVsubtitles; }
 		}
 
 		#endregion

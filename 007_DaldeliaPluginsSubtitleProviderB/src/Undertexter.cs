@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
 using Daldelia.Plugins.SubtitleProvider.Types;
 
 namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
@@ -18,7 +19,7 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 
         public const int Popularity = 72;
 
-        public SubtitleInfo[] Search(string title, SearchFilter[] filter, out string error)
+        public SubtitleBasicInfo[] Search(string title, SearchFilter[] filter, out string error)
         {
             error = null;
 
