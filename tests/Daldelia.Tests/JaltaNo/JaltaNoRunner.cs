@@ -1,11 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace Daldelia.Tests.JaltaNo
 {
     /// <summary>
-    /// Runs JaltaNo.exe as a user would (under Mono), with its own history folder.
+    /// Runs JaltaNo.exe as a user would (under Mono), with its own history folder, against the
+    /// DaldeliaServer stand-in that test.sh starts (DALDELIA_SERVER_URL) with the sample videos
+    /// of make-videos.sh (DALDELIA_VIDEOS).
     /// </summary>
     internal static class JaltaNoRunner
     {
@@ -16,12 +19,31 @@ namespace Daldelia.Tests.JaltaNo
             public string Error;
         }
 
+        static JaltaNoRunner()
+        {
+            var url = Environment.GetEnvironmentVariable("DALDELIA_SERVER_URL");
+            if (url != null)
+                File.WriteAllText(Exe + ".config", Regex.Replace(File.ReadAllText(Exe + ".config"), "<value>[^<]*</value>", "<value>" + url + "</value>"));
+        }
+
         internal static string Exe
         {
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JaltaNo.exe"); }
         }
 
-        internal static Result Run(string arguments, string input = "")
+        /// <summary>
+        /// A new folder holding copies of the named sample videos.
+        /// </summary>
+        internal static string Videos(params string[] names)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            foreach (var name in names)
+                File.Copy(Path.Combine(Environment.GetEnvironmentVariable("DALDELIA_VIDEOS"), name), Path.Combine(folder, name));
+            return folder;
+        }
+
+        internal static Result Run(string arguments, Action whileRunning = null)
         {
             var info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + arguments)
             {
@@ -34,12 +56,14 @@ namespace Daldelia.Tests.JaltaNo
             info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             using (var process = Process.Start(info))
             {
-                process.StandardInput.Write(input);
-                process.StandardInput.Close();
+                var output = process.StandardOutput.ReadToEndAsync();
                 var error = process.StandardError.ReadToEndAsync();
-                var output = process.StandardOutput.ReadToEnd();
+                if (whileRunning != null)
+                    whileRunning();
+                process.StandardInput.WriteLine();
+                process.StandardInput.Close();
                 process.WaitForExit();
-                return new Result { ExitCode = process.ExitCode, Output = output, Error = error.Result };
+                return new Result { ExitCode = process.ExitCode, Output = output.Result, Error = error.Result };
             }
         }
     }

@@ -1,0 +1,100 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace Daldelia.Tests.JaltaNo
+{
+    /// <summary>
+    /// Each JaltaNo command against the DaldeliaServer stand-in and its sample data.
+    /// </summary>
+    public class CommandTests
+    {
+        private const string Login = " /username:alice /password:secret";
+        internal const string BigMovie = "The.Big.Movie.2009.DVDRip.avi";
+
+        internal static string[] Files(string folder)
+        {
+            return Directory.GetFiles(folder).Select(Path.GetFileName).Where(f => !f.EndsWith(".avi")).OrderBy(f => f).ToArray();
+        }
+
+        [Fact]
+        public void Batch_WritesSubtitlesBesideTheVideosAndSkipsThemNextTime()
+        {
+            var folder = JaltaNoRunner.Videos(BigMovie, "Another.Film.2011.avi");
+
+            var result = JaltaNoRunner.Run("batch " + folder + " \"*.avi;*.mkv\" en+sl" + Login);
+
+            Assert.Equal(4, result.ExitCode);
+            Assert.Equal(new[] { "Another.Film.2011.en.srt", "The.Big.Movie.2009.DVDRip.1.sl.sub", "The.Big.Movie.2009.DVDRip.2.sl.sub", "The.Big.Movie.2009.DVDRip.en.srt" }, Files(folder));
+            Assert.Contains("English A.", File.ReadAllText(Path.Combine(folder, "The.Big.Movie.2009.DVDRip.en.srt")));
+            Assert.Contains("Some of downloaded subtitles were not linked", result.Output);
+
+            result = JaltaNoRunner.Run("downloadbatch " + folder + " *.avi en+sl" + Login);
+            Assert.Equal(0, result.ExitCode);
+            Assert.Equal(2, result.Output.Split('\n').Count(l => l.Contains("Skipping subtitle download because subtitle(s) already exist")));
+        }
+
+        [Fact]
+        public void Download_FindsAnEpisodeByHashOrByItsTitleSeasonAndEpisode()
+        {
+            var folder = JaltaNoRunner.Videos("Show.Name.S01E02.HDTV.avi", "Show.Name.S01E03.HDTV.avi");
+
+            var result = JaltaNoRunner.Run("download " + Path.Combine(folder, "Show.Name.S01E02.HDTV.avi") + " en" + Login);
+            Assert.Equal(1, result.ExitCode);
+            Assert.Contains("Show Name S01E02, English.", File.ReadAllText(Path.Combine(folder, "Show.Name.S01E02.HDTV.srt")));
+
+            result = JaltaNoRunner.Run("download " + Path.Combine(folder, "Show.Name.S01E03.HDTV.avi") + " en /alwaysAppendLanguageCode" + Login);
+            Assert.Equal(1, result.ExitCode);
+            Assert.Contains("Found by title, season and episode.", File.ReadAllText(Path.Combine(folder, "Show.Name.S01E03.HDTV.en.srt")));
+        }
+
+        [Fact]
+        public void Detect_PrintsTheImdbIdOrTitleOfLinkedVideosOnly()
+        {
+            var videos = System.Environment.GetEnvironmentVariable("DALDELIA_VIDEOS");
+
+            Assert.Equal("tt0000101", JaltaNoRunner.Run("detect IMDb " + Path.Combine(videos, BigMovie)).Output.Trim());
+            Assert.Equal("Show Name (2005), S01E02", JaltaNoRunner.Run("detect title " + Path.Combine(videos, "Show.Name.S01E02.HDTV.avi")).Output.Trim());
+            var result = JaltaNoRunner.Run("detect Title " + Path.Combine(videos, "Show.Name.S01E03.HDTV.avi"));
+            Assert.Equal("File is not linked (please use Daldelia)", result.Output.Trim());
+            Assert.Equal(0, result.ExitCode);
+        }
+
+        [Fact]
+        public void Watch_DownloadsForAVideoCopiedInUntilEnter()
+        {
+            var source = JaltaNoRunner.Videos(BigMovie);
+            var folder = JaltaNoRunner.Videos();
+            var subtitle = Path.Combine(folder, "The.Big.Movie.2009.DVDRip.srt");
+
+            var result = JaltaNoRunner.Run("watch " + folder + " *.avi en" + Login, () =>
+            {
+                Thread.Sleep(2000);
+                File.Move(Path.Combine(source, BigMovie), Path.Combine(folder, BigMovie));
+                for (int i = 0; i < 100 && !File.Exists(subtitle); i++)
+                    Thread.Sleep(200);
+                Thread.Sleep(500);
+            });
+
+            Assert.Equal(0, result.ExitCode);
+            Assert.Contains("Monitoring files in:", result.Output);
+            Assert.Contains("English A.", File.ReadAllText(subtitle));
+        }
+
+        [Fact]
+        public void Batch_StopsWithoutUsernameOrOnAWrongPassword()
+        {
+            var folder = JaltaNoRunner.Videos(BigMovie);
+
+            var result = JaltaNoRunner.Run("batch " + folder + " *.avi en /username:alice /password:wrong");
+            Assert.Equal(255, result.ExitCode);
+            Assert.Equal("Error occured. Login failed: Wrong username or password", result.Error.Trim());
+
+            result = JaltaNoRunner.Run("batch " + folder + " *.avi en");
+            Assert.Equal(255, result.ExitCode);
+            Assert.Equal("Error occured. Missing parameter: username", result.Error.Trim());
+            Assert.Empty(Files(folder));
+        }
+    }
+}
