@@ -18,7 +18,7 @@ namespace AdminHost
         public FrmHost()
         {
             Text = "Daldelia admin";
-            Size = new Size(1024, 720);
+            Size = new Size(1240, 800);
             lblCaption.Dock = DockStyle.Top;
             lblCaption.Font = new Font(Font.FontFamily, 12F, FontStyle.Bold);
             lblCaption.Height = 28;

@@ -27,6 +27,15 @@ namespace DaldeliaServer
             return element == null || (bool?)element.Attribute(Xsi + "nil") == true ? null : element;
         }
 
+        /// <summary>
+        /// A structure parameter, read as a call of its own; null when absent.
+        /// </summary>
+        public Request Part(string name)
+        {
+            var element = Get(name);
+            return element == null ? null : new Request(element);
+        }
+
         public string String(string name)
         {
             var element = Get(name);
