@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build Daldelia.sln
 
-# The Daldelia SOAP stand-in for JaltaNo's tests: sample videos, a copy of the sample data, a free port.
+# The Daldelia SOAP stand-in for the JaltaNo and admin tests: sample videos, a copy of the sample data, a free port.
 videos=$(mktemp -d)
 data=$(mktemp -d)
 bash stubs/DaldeliaServer/make-videos.sh "$videos"
@@ -15,6 +15,6 @@ mono stubs/DaldeliaServer/bin/Debug/net48/DaldeliaServer.exe "$port" "$data" > "
 server=$!
 trap 'kill $server; rm -rf "$videos" "$data"' EXIT
 until grep -q listening "$data/server.log"; do kill -0 $server; sleep 0.2; done
-export DALDELIA_SERVER_URL="http://localhost:$port/SubtitlesAPI2.asmx" DALDELIA_VIDEOS="$videos"
+export DALDELIA_SERVER_URL="http://localhost:$port/SubtitlesAPI2.asmx" DALDELIA_VIDEOS="$videos" DALDELIA_DATA="$data"
 
 xvfb-run -a dotnet test Daldelia.sln --no-build

@@ -158,16 +158,26 @@ namespace Daldelia.Plugins.Admin.com.paypal.www
         private static ErrorType[] CheckCredentials(CustomSecurityHeaderType header)
         {
             UserIdPasswordType c = header == null ? null : header.Credentials;
-            string username = ConfigurationManager.AppSettings["PayPal.Username"];
+            // The program's configuration file is opened by name: under Mono, once a web service client has
+            // run, ConfigurationManager.AppSettings no longer reads the file of a test's application domain.
+            KeyValueConfigurationCollection settings = ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile },
+                ConfigurationUserLevel.None).AppSettings.Settings;
+            string username = Setting(settings, "PayPal.Username");
 
             if (c == null || string.IsNullOrEmpty(username) || c.Username != username ||
-                c.Password != ConfigurationManager.AppSettings["PayPal.Password"] ||
-                c.Signature != ConfigurationManager.AppSettings["PayPal.Signature"])
+                c.Password != Setting(settings, "PayPal.Password") || c.Signature != Setting(settings, "PayPal.Signature"))
             {
                 return Error("10002", "Security error", "Security header is not valid");
             }
 
             return null;
+        }
+
+        private static string Setting(KeyValueConfigurationCollection settings, string name)
+        {
+            KeyValueConfigurationElement setting = settings[name];
+            return setting == null ? null : setting.Value;
         }
 
         private static ErrorType[] Error(string code, string shortMessage, string longMessage)
