@@ -59,8 +59,11 @@ namespace Daldelia.Tests.JaltaNo
                 var output = process.StandardOutput.ReadToEndAsync();
                 var error = process.StandardError.ReadToEndAsync();
                 if (whileRunning != null)
+                {
+                    // watch runs until ENTER.
                     whileRunning();
-                process.StandardInput.WriteLine();
+                    process.StandardInput.WriteLine();
+                }
                 process.StandardInput.Close();
                 process.WaitForExit();
                 return new Result { ExitCode = process.ExitCode, Output = output.Result, Error = error.Result };
