@@ -23,7 +23,7 @@ namespace Daldelia.Tests.JaltaNo
         {
             var folder = JaltaNoRunner.Videos(BigMovie, "Another.Film.2011.avi");
 
-            var result = JaltaNoRunner.Run("batch " + folder + " \"*.avi;*.mkv\" en+sl" + Login);
+            var result = JaltaNoRunner.Run("batch " + folder + " \"*.avi;*.mkv\" en+sl /-smartDownload" + Login);
 
             Assert.Equal(4, result.ExitCode);
             Assert.Equal(new[] { "Another.Film.2011.en.srt", "The.Big.Movie.2009.DVDRip.1.sl.sub", "The.Big.Movie.2009.DVDRip.2.sl.sub", "The.Big.Movie.2009.DVDRip.en.srt" }, Files(folder));
@@ -40,11 +40,11 @@ namespace Daldelia.Tests.JaltaNo
         {
             var folder = JaltaNoRunner.Videos("Show.Name.S01E02.HDTV.avi", "Show.Name.S01E03.HDTV.avi");
 
-            var result = JaltaNoRunner.Run("download " + Path.Combine(folder, "Show.Name.S01E02.HDTV.avi") + " en" + Login);
+            var result = JaltaNoRunner.Run("download " + Path.Combine(folder, "Show.Name.S01E02.HDTV.avi") + " en /-smartDownload" + Login);
             Assert.Equal(1, result.ExitCode);
             Assert.Contains("Show Name S01E02, English.", File.ReadAllText(Path.Combine(folder, "Show.Name.S01E02.HDTV.srt")));
 
-            result = JaltaNoRunner.Run("download " + Path.Combine(folder, "Show.Name.S01E03.HDTV.avi") + " en /alwaysAppendLanguageCode" + Login);
+            result = JaltaNoRunner.Run("download " + Path.Combine(folder, "Show.Name.S01E03.HDTV.avi") + " en /alwaysAppendLanguageCode /-smartDownload" + Login);
             Assert.Equal(1, result.ExitCode);
             Assert.Contains("Found by title, season and episode.", File.ReadAllText(Path.Combine(folder, "Show.Name.S01E03.HDTV.en.srt")));
         }
@@ -66,12 +66,17 @@ namespace Daldelia.Tests.JaltaNo
         {
             var source = JaltaNoRunner.Videos(BigMovie);
             var folder = JaltaNoRunner.Videos();
+            var video = Path.Combine(folder, BigMovie);
             var subtitle = Path.Combine(folder, "The.Big.Movie.2009.DVDRip.srt");
 
             var result = JaltaNoRunner.Run("watch " + folder + " *.avi en" + Login, () =>
             {
                 Thread.Sleep(2000);
-                File.Move(Path.Combine(source, BigMovie), Path.Combine(folder, BigMovie));
+                // Moved in whole (a copy could be read half-written), afresh on a second run.
+                File.Delete(video);
+                File.Delete(subtitle);
+                File.Copy(Path.Combine(source, BigMovie), Path.Combine(source, "staged"), true);
+                File.Move(Path.Combine(source, "staged"), video);
                 for (int i = 0; i < 100 && !File.Exists(subtitle); i++)
                     Thread.Sleep(200);
                 Thread.Sleep(500);

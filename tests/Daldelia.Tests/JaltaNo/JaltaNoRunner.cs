@@ -43,7 +43,24 @@ namespace Daldelia.Tests.JaltaNo
             return folder;
         }
 
+        /// <summary>
+        /// Mono 6.8 on this machine (aarch64) now and then aborts at exit, after the program's work,
+        /// with this assertion of its I/O thread pool; the exit code is lost, so the (repeatable)
+        /// command runs again.
+        /// </summary>
+        private const string MonoExitCrash = "* Assertion at mono-threads.c";
+
         internal static Result Run(string arguments, Action whileRunning = null)
+        {
+            Result result;
+            var attempts = 0;
+            do
+                result = RunOnce(arguments, whileRunning);
+            while (result.ExitCode == 134 && (result.Output + result.Error).Contains(MonoExitCrash) && ++attempts < 3);
+            return result;
+        }
+
+        private static Result RunOnce(string arguments, Action whileRunning)
         {
             var info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + arguments)
             {
