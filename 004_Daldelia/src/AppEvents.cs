@@ -93,15 +93,16 @@ namespace Daldelia
             LoadSettingsError?.Invoke(this, error);
         }
 
-        /// <summary>
-        /// Passes a notification at or above the batch log level setting on; with nobody listening it is kept for later.
-        /// </summary>
-        public void OnBatchNotification(BatchNotificationArgs args)
+        /// <summary>Whether the batch output shows the notification: its level is at or above the batch log level setting.</summary>
+        public static bool IsShownInBatchOutput(BatchNotificationArgs args)
         {
             BatchNotificationLevel minLevel;
-            if (Enum.TryParse(SettingsProvider.Properties.BatchLogLevel, out minLevel) && args.Level < minLevel)
-                return;
+            return !Enum.TryParse(SettingsProvider.Properties.BatchLogLevel, out minLevel) || args.Level >= minLevel;
+        }
 
+        /// <summary>Passes the notification on; with nobody listening it is kept for the batch output.</summary>
+        public void OnBatchNotification(BatchNotificationArgs args)
+        {
             var handler = BatchNotification;
             if (handler != null)
             {

@@ -30,7 +30,8 @@ namespace Daldelia.WPF
 
         void Events_BatchNotification(object sender, AppEvents.BatchNotificationArgs e)
         {
-            AddToOutput(DialogBatchSearch.FormatBatchNotification(e));
+            if (AppEvents.IsShownInBatchOutput(e))
+                AddToOutput(DialogBatchSearch.FormatBatchNotification(e));
         }
 
         /// <summary>
@@ -44,7 +45,7 @@ namespace Daldelia.WPF
 
             if (null != bufferedOutput && bufferedOutput.Count > 0)
             {
-                foreach (var buffEvt in bufferedOutput)
+                foreach (var buffEvt in bufferedOutput.FindAll(AppEvents.IsShownInBatchOutput))
                 {
                     AddToOutput(DialogBatchSearch.FormatBatchNotification(buffEvt));
                 }

@@ -68,9 +68,9 @@ namespace Daldelia.WPF
 
         internal bool TryAutoLogin { get; set; }
 
-        internal static void HandleSuccessfulLoginLogic(object args, bool interactive) { throw Main.Pending(); }
+        internal static void HandleSuccessfulLoginLogic(MyUtility.DaldeliaServerProxy.LogInCompletedEventArgs args, bool interactive) { throw Main.Pending(); }
 
-        internal static void SetDynamicTextBlock(TextBlock textBlock, string html, object links) { throw Main.Pending(); }
+        internal static void SetDynamicTextBlock(TextBlock textBlock, string html, System.Collections.Generic.Dictionary<string, RoutedEventHandler> links) { throw Main.Pending(); }
 
         internal static void ClearLocalSettings(bool all) { throw Main.Pending(); }
 

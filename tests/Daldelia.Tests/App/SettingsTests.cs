@@ -1,6 +1,7 @@
 extern alias app;
 using System.IO;
 using System.Threading.Tasks;
+using app::Daldelia;
 using app::Daldelia.MyUtility;
 using Xunit;
 using SubtitleLanguage = app::Daldelia.Types.SubtitleLanguage;
@@ -45,6 +46,21 @@ namespace Daldelia.Tests.App
 
             SettingsProvider.Properties.PluginTimeout = 1500;
             Assert.Equal(1500, SettingsProvider.Properties.PluginTimeout);
+        }
+
+        [Fact]
+        public void BatchNotifications_WaitForTheOutputAndShowFromTheLogLevelUp()
+        {
+            AppEvents.ClearBufferedBatchNotifications();
+            var tip = new AppEvents.BatchNotificationArgs("tip", AppEvents.BatchNotificationLevel.Tip, AppEvents.Source.Batch);
+            Globals.Instance.Events.OnBatchNotification(tip);
+            Assert.Same(tip, Assert.Single(AppEvents.BufferedBatchNotifications));
+
+            SettingsProvider.Properties.BatchLogLevel = "StartStop";
+            Assert.False(AppEvents.IsShownInBatchOutput(tip));
+            SettingsProvider.Properties.BatchLogLevel = "Tip";
+            Assert.True(AppEvents.IsShownInBatchOutput(tip));
+            AppEvents.ClearBufferedBatchNotifications();
         }
     }
 }
