@@ -220,6 +220,7 @@ namespace Daldelia.WPF
             }
 
             SettingsProvider.Properties.BatchTryEnsureLanguages2 = lstLangs.ToArray();
+            SettingsProvider.SaveCloudAsync("BatchLanguages2.SaveBatchLanguages");
 
             // let's re-bind the languages so that the settings can no longer have double entries
             BindLanguages();

@@ -95,6 +95,10 @@ namespace Daldelia.WPF
                 _automation.BeforeSearchingFiles -= _automation_BeforeSearchingFiles;
                 _automation.Done -= _automation_Done;
                 _automation.ProgressUpdate -= _automation_ProgressUpdate;
+                // A cancelled run never raises Done: it is let go here, so that the next batch and the monitored
+                // folders can run.
+                _automation = null;
+                Globals.BatchInProgress = false;
             }
         }
 
@@ -715,6 +719,7 @@ namespace Daldelia.WPF
                     //DONE!
                     _isDone = true;
                     _history.TryPersist();
+                    NotifySessionEnded();
                     if (this.Done != null)
                     {
                         Done(this, null);
@@ -920,8 +925,11 @@ namespace Daldelia.WPF
                 _tabSearch.AutoDetectTitleAndSearch(fi.FullName, false, (bool success) =>
                 {
                     // The flag is set inside the callback, so it becomes true once the first
-                    // search finishes.
-                    Globals.BatchInProgress = true;
+                    // search finishes; a search that ends after the cancel leaves it cleared.
+                    if (!_isCanceled)
+                    {
+                        Globals.BatchInProgress = true;
+                    }
                     if (success && !_isCanceled)
                     {
                         SubtitleLanguage[] languageArr = MyUtility.SettingsProvider.Properties.BatchTryEnsureLanguages2;

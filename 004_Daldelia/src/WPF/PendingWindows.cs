@@ -1,4 +1,4 @@
-// INTERIM, to be deleted: the members of Main, DialogLogin and TabSearch that the rest of the program calls, declared
+// INTERIM, to be deleted: the members of Main and DialogLogin that the rest of the program calls, declared
 // so that the program compiles before those windows are written (issues 10-12). Each body throws until then.
 using System;
 using System.Threading.Tasks;
@@ -55,7 +55,6 @@ namespace Daldelia.WPF
 
         internal void ShowMessageWarning(string title, string message) { throw Pending(); }
 
-        internal void StartPeriodicMonitoredFoldersBatch() { throw Pending(); }
     }
 
     public partial class DialogLogin : BaseInlineWindow
@@ -79,18 +78,5 @@ namespace Daldelia.WPF
         internal static Exception TryCheckInternetConnectionEx() { throw Main.Pending(); }
 
         internal static void NavigateGoogleAuthHelp() { throw Main.Pending(); }
-    }
-
-    public partial class TabSearch : BaseTab
-    {
-        internal void ClearForm(bool autoClear) { throw Main.Pending(); }
-
-        internal void AutoDetectTitleAndSearch(string file, bool userSearch, Action<bool> onCompleted) { throw Main.Pending(); }
-
-        internal void CancelSearch(bool silent) { throw Main.Pending(); }
-
-        internal void DownloadFirstSubtitle(bool batchMode, Action onDownloadSuccess, Action onDownloadFailed) { throw Main.Pending(); }
-
-        internal void DownloadFirstSubtitleForLanguage(SubtitleLanguage language, bool batchMode, Action onDownloadSuccess, Action onDownloadFailed) { throw Main.Pending(); }
     }
 }
