@@ -107,6 +107,10 @@ namespace ProviderSearch
                 text += " year " + info.Year;
             if (info.IsSeasonSet && info.IsEpisodeSet)
                 text += string.Format(" S{0:00}E{1:00}", info.Season, info.Episode);
+            if (info.IsMediaCountSet)
+                text += " discs " + info.MediaCount;
+            if (info.IsPublishDateSet)
+                text += " published " + info.PublishDate.ToString("yyyy-MM-dd");
             if (info.Releases != null && info.Releases.Length > 0)
                 text += " release " + string.Join(" | ", info.Releases);
             if (info.Downloads.HasValue)
