@@ -9,6 +9,8 @@ using Xunit;
 
 namespace Daldelia.Tests.Lib
 {
+    // Runs apart from the other tests that use the process-wide web proxy (SubtitleProvider.ProviderSiteTests).
+    [Collection("DefaultWebProxy")]
     public class ImdbTests
     {
         private const string TitlePage =

@@ -13,6 +13,7 @@ namespace Daldelia.Tests.SubtitleProvider
     /// Search and download of each built-in provider against stubs/SubtitleSites, which test.sh starts and
     /// hands to the plug-ins as their web proxy (http_proxy).
     /// </summary>
+    [Collection("DefaultWebProxy")]
     public class ProviderSiteTests
     {
         static ISubtitleProvider Provider(string name)
