@@ -10,17 +10,19 @@ pids=()
 videos=$(mktemp -d)
 data=$(mktemp -d)
 trap 'kill "${pids[@]}" 2>/dev/null || true; rm -rf "$videos" "$data"' EXIT
+free_port() { python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
 
 # The six subtitle websites of the provider plug-ins; the plug-ins reach it as their web proxy.
-mono stubs/SubtitleSites/bin/Debug/net48/SubtitleSites.exe 8411 & pids+=($!)
-until (exec 3<>/dev/tcp/127.0.0.1/8411) 2>/dev/null; do kill -0 "${pids[0]}"; sleep 0.2; done
+sites=$(free_port)
+mono stubs/SubtitleSites/bin/Debug/net48/SubtitleSites.exe "$sites" & pids+=($!)
+until (exec 3<>"/dev/tcp/127.0.0.1/$sites") 2>/dev/null; do kill -0 "${pids[0]}"; sleep 0.2; done
 
 # The Daldelia SOAP stand-in for JaltaNo's tests: sample videos, a copy of the sample data, a free port.
 bash stubs/DaldeliaServer/make-videos.sh "$videos"
 cp -r stubs/DaldeliaServer/data/. "$data"
-port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+port=$(free_port)
 mono stubs/DaldeliaServer/bin/Debug/net48/DaldeliaServer.exe "$port" "$data" > "$data/server.log" 2>&1 & pids+=($!)
 until grep -q listening "$data/server.log"; do kill -0 "${pids[1]}"; sleep 0.2; done
 export DALDELIA_SERVER_URL="http://localhost:$port/SubtitlesAPI2.asmx" DALDELIA_VIDEOS="$videos"
 
-http_proxy=http://127.0.0.1:8411 xvfb-run -a dotnet test Daldelia.sln --no-build
+http_proxy=http://127.0.0.1:$sites xvfb-run -a dotnet test Daldelia.sln --no-build
