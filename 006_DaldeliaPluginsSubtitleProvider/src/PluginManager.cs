@@ -228,7 +228,19 @@ namespace Daldelia.Plugins.SubtitleProvider
 
         static Dictionary<string, Type[]> _dictDirTypes = new Dictionary<string, Type[]>();
         
+        /// <summary>
+        /// One caller at a time: the search page, the batch and the settings page ask from several threads, and the
+        /// folders' plug-ins are cached in a shared dictionary.
+        /// </summary>
         public static Type[] GetAllPlugins(string dir)
+        {
+            lock (_dictDirTypes)
+            {
+                return LoadAllPlugins(dir);
+            }
+        }
+
+        private static Type[] LoadAllPlugins(string dir)
         {
             if (string.IsNullOrEmpty(dir))
             {

@@ -223,8 +223,12 @@ namespace Daldelia.WPF
             }
             var found = Dispatcher.Invoke(() =>
             {
-                if (!IsCurrent(searchId))
-                    return false;
+                lock (_searchLock)
+                {
+                    if (_searchId != searchId)
+                        return false;
+                    _searchId = Guid.Empty;
+                }
                 // Queued after the animation's start, so this stop comes last.
                 ctrlList.StopSearchingAnimation();
                 ShowStatus(string.Format(Globals.Instance.TranslationManager.GetText("TabSearch_Status_Found", "{0} subtitle(s) found"), ctrlList.Items.Count));
