@@ -29,7 +29,6 @@ namespace Daldelia.MyUtility
     {
         private const int NUMBER_OF_RETRIES = 3;
         private readonly Stopwatch _stopwatch = new Stopwatch();
-        private StringBuilder _sbUrl = new StringBuilder(1024);
 
         private const string ERR_SESSION_NOT_ACTIVE = "SessionNotActive";
 
@@ -735,7 +734,7 @@ namespace Daldelia.MyUtility
                                         id = Guid.Empty;
                                     }
 
-                                    errorHandler(id, null, error);
+                                    errorHandler(id, subtitle, error);
                                 }
                             }
                         }
@@ -2061,13 +2060,14 @@ namespace Daldelia.MyUtility
 
             string baseUrl = string.Format("{0}://{1}/API/REST/JSON/{2}", protocol, host, serviceDefinition);
 
-            _sbUrl.Clear();
-            _sbUrl.AppendFormat("{0}/{1}?", baseUrl, method);
+            // One builder per call: calls run in parallel.
+            var sbUrl = new StringBuilder(1024);
+            sbUrl.AppendFormat("{0}/{1}?", baseUrl, method);
 
             if (useSecureConnection)
             {
-                _sbUrl = _sbUrl.Replace("http://", "https://");
-                _sbUrl = _sbUrl.Replace("/Service.svc", "/ServiceSecure.svc");
+                sbUrl = sbUrl.Replace("http://", "https://");
+                sbUrl = sbUrl.Replace("/Service.svc", "/ServiceSecure.svc");
             }
 
             if (urlArgs != null)
@@ -2075,7 +2075,7 @@ namespace Daldelia.MyUtility
                 foreach (var param in urlArgs.Collection)
                 {
                     if (param.Value != null)
-                    { _sbUrl.AppendFormat("{0}={1}&", param.Key, M.M9(param.Value.ToString())); }
+                    { sbUrl.AppendFormat("{0}={1}&", param.Key, M.M9(param.Value.ToString())); }
                 }
             }
 
@@ -2102,7 +2102,7 @@ namespace Daldelia.MyUtility
             string response = null;
             if (fastCall)
             {
-                string url = ConvertToUrl(_sbUrl, 0);
+                string url = ConvertToUrl(sbUrl, 0);
 
                 Globals.Instance.Events.OnDebugMessage("Calling service (fast version): '{0}', data = '{1}'", url, postDataSafe);
                 Globals.Log.WriteDebug("Calling service (fast version): '{0}', data = '{1}'", url, postDataSafe);
@@ -2146,7 +2146,7 @@ namespace Daldelia.MyUtility
                             TryInitSecureConnection();
                         }
 
-                        string url = ConvertToUrl(_sbUrl, i + 1);
+                        string url = ConvertToUrl(sbUrl, i + 1);
                         string postDataLog = method != null && method.StartsWith("prepare-subtitle-") ? "{...}" : null;
 
                         Globals.Instance.Events.OnDebugMessage("Calling service: '{0}', data = '{1}'", url, postDataLog ?? postDataSafe);
@@ -2242,13 +2242,14 @@ namespace Daldelia.MyUtility
 
             string baseUrl = string.Format("{0}://{1}/API/REST/JSON/{2}", protocol, host, serviceDefinition);
 
-            _sbUrl.Clear();
-            _sbUrl.AppendFormat("{0}/{1}?", baseUrl, method);
+            // One builder per call: calls run in parallel.
+            var sbUrl = new StringBuilder(1024);
+            sbUrl.AppendFormat("{0}/{1}?", baseUrl, method);
 
             if (useSecureConnection)
             {
-                _sbUrl = _sbUrl.Replace("http://", "https://");
-                _sbUrl = _sbUrl.Replace("/Service.svc", "/ServiceSecure.svc");
+                sbUrl = sbUrl.Replace("http://", "https://");
+                sbUrl = sbUrl.Replace("/Service.svc", "/ServiceSecure.svc");
             }
 
             if (urlArgs != null)
@@ -2256,7 +2257,7 @@ namespace Daldelia.MyUtility
                 foreach (var param in urlArgs.Collection)
                 {
                     if (param.Value != null)
-                    { _sbUrl.AppendFormat("{0}={1}&", param.Key, M.M9(param.Value.ToString())); }
+                    { sbUrl.AppendFormat("{0}={1}&", param.Key, M.M9(param.Value.ToString())); }
                 }
             }
 
@@ -2283,7 +2284,7 @@ namespace Daldelia.MyUtility
             string response = null;
             if (fastCall)
             {
-                string url = ConvertToUrl(_sbUrl, 0);
+                string url = ConvertToUrl(sbUrl, 0);
 
                 Globals.Instance.Events.OnDebugMessage("Calling service (fast version): '{0}', data = '{1}'", url, postDataSafe);
                 Globals.Log.WriteDebug("Calling service (fast version): '{0}', data = '{1}'", url, postDataSafe);
@@ -2327,7 +2328,7 @@ namespace Daldelia.MyUtility
                             TryInitSecureConnection();
                         }
 
-                        string url = ConvertToUrl(_sbUrl, i + 1);
+                        string url = ConvertToUrl(sbUrl, i + 1);
                         string postDataLog = method != null && method.StartsWith("prepare-subtitle-") ? "{...}" : null;
 
                         Globals.Instance.Events.OnDebugMessage("Calling service: '{0}', data = '{1}'", url, postDataLog ?? postDataSafe);
@@ -3692,25 +3693,33 @@ namespace Daldelia.MyUtility
             NameValueCollection args = new NameValueCollection();
             args.Add("session", Session);
 
-            await DoRestPostAsync("get-trending-poster", null, args, 
-                (obj) =>
-                {
-                    string url = null;
+            try
+            {
+                await DoRestPostAsync("get-trending-poster", null, args, 
+                    (obj) =>
+                    {
+                        string url = null;
 
-                    try
-                    {
-                        if (TryParseBool(obj, "GetTrendingPosterResult"))
+                        try
                         {
-                            var arrUrls = obj["url"] as JValue;
-                            url = arrUrls?.Value<string>();
+                            if (TryParseBool(obj, "GetTrendingPosterResult"))
+                            {
+                                var arrUrls = obj["url"] as JValue;
+                                url = arrUrls?.Value<string>();
+                            }
                         }
-                    }
-                    finally
-                    {
-                        if (onComplete != null)
-                        { onComplete(url); }
-                    }
-                });
+                        finally
+                        {
+                            if (onComplete != null)
+                            { onComplete(url); }
+                        }
+                    });
+            }
+            catch (Exception ex)
+            {
+                // async void: an exception left here would end the program.
+                Globals.Log.WriteException("GetTrendingPosterAsync", ex);
+            }
         }
 
         private static readonly byte[] _salt = Encoding.ASCII.GetBytes("YOUR_SALT");

@@ -16,6 +16,7 @@ namespace Daldelia.WPF
         public DialogSeenVideo()
         {
             InitializeComponent();
+            ctrlTitle.SelectionChanged += title_SelectionChanged;
             lblSelectedTitle.Text = USER_TIP;
         }
 

@@ -61,6 +61,7 @@ namespace Daldelia.WPF
 
       SettingsProvider.Properties.UserSubtitleLanguages = langs;
       SettingsProvider.SaveCloudAsync("InitialWizardLanguages.Apply");
+      Globals.Instance.Events.OnUserSubtitleLanguagesChanged();
     }
 
     /// <summary>
