@@ -46,10 +46,7 @@ namespace Daldelia.WPF
         {
             base.OnDisplayed();
             if (IsFirstTimeDisplayed)
-            {
-                IsFirstTimeDisplayed = false;
                 ctrlList.AutoSizeColumns();
-            }
             WpfUtility.SetFocusAsync(tbTitle);
         }
 
