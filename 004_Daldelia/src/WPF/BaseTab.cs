@@ -18,7 +18,7 @@ namespace Daldelia.WPF
 
         public BaseTab()
         {
-            // Only subclasses clear this flag. Until they do, every OnDisplayed call re-applies
+            // The main window clears this flag after the first OnDisplayed call, which applies
             // the appbar height.
             this.IsFirstTimeDisplayed = true;
 
