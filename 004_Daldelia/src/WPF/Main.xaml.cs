@@ -369,17 +369,8 @@ namespace Daldelia.WPF
             tabSearch.AutoDetectTitleAndSearch(file, true, found =>
             {
                 if (found && play)
-                    tabSearch.DownloadFirstSubtitle(false, () => PlayVideo(file),
-                        () => ShowMessageInfo("subtitle", "No subtitle could be downloaded for this video."));
+                    tabSearch.DownloadFirstSubtitleAndPlay();
             });
-        }
-
-        private void PlayVideo(string file)
-        {
-            string subtitlePath, error;
-            SubtitleUtil.IsSubtitleAvailable(file, out subtitlePath);
-            if (!VideoPlayer.TryPlay(file, subtitlePath, out error))
-                ShowMessageWarning("video player", error);
         }
 
         private void StartBatch(string folder)

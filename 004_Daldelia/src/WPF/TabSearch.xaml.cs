@@ -147,22 +147,28 @@ namespace Daldelia.WPF
         /// <summary>Downloads the first result beside the video.</summary>
         internal void DownloadFirstSubtitle(bool batchMode, Action onDownloadSuccess, Action onDownloadFailed)
         {
-            DownloadFirst(data => true, batchMode, onDownloadSuccess, onDownloadFailed);
+            DownloadFirst(data => true, SubtitleDownloaderBase.Action.Download, batchMode, onDownloadSuccess, onDownloadFailed);
+        }
+
+        /// <summary>Downloads the first result beside the video and plays the video (the file-play= argument).</summary>
+        internal void DownloadFirstSubtitleAndPlay()
+        {
+            DownloadFirst(data => true, SubtitleDownloaderBase.Action.Play, false, null, null);
         }
 
         /// <summary>Downloads the first result in the language beside the video.</summary>
         internal void DownloadFirstSubtitleForLanguage(SubtitleLanguage language, bool batchMode, Action onDownloadSuccess, Action onDownloadFailed)
         {
-            DownloadFirst(data => data.Subtitle.Language == language, batchMode, onDownloadSuccess, onDownloadFailed);
+            DownloadFirst(data => data.Subtitle.Language == language, SubtitleDownloaderBase.Action.Download, batchMode, onDownloadSuccess, onDownloadFailed);
         }
 
-        private void DownloadFirst(Func<Data, bool> match, bool batchMode, Action onDownloadSuccess, Action onDownloadFailed)
+        private void DownloadFirst(Func<Data, bool> match, SubtitleDownloaderBase.Action action, bool batchMode, Action onDownloadSuccess, Action onDownloadFailed)
         {
             var first = Dispatcher.Invoke(() => ctrlList.Items.Select(item => item.Data).FirstOrDefault(data => data != null && data.Subtitle != null && match(data)));
             if (first == null)
                 onDownloadFailed?.Invoke();
             else
-                Download(first, SubtitleDownloaderBase.Action.Download, null, batchMode, onDownloadSuccess, onDownloadFailed);
+                Download(first, action, null, batchMode, onDownloadSuccess, onDownloadFailed);
         }
 
         #endregion
