@@ -45,7 +45,7 @@ namespace Daldelia.WPF
 		internal SubtitleDetails SubtitleDetails { get; set; }
 
 		/// <summary>
-		/// Escape is handled as the second button and reported as consumed. Other messages return
+		/// Escape is handled as the cancel button (button 1) and reported as consumed. Other messages return
 		/// false so they are passed on.
 		/// </summary>
 		internal override bool OnMessageReceive(InlineWindowTemplate.DialogMessage message)
@@ -53,7 +53,7 @@ namespace Daldelia.WPF
 			switch (message)
 			{
 				case InlineWindowTemplate.DialogMessage.KeyEscape:
-					OnBtn2Click();
+					OnBtn1Click();
 					return true;
 				default:
 					return false;

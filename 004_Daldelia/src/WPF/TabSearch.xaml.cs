@@ -38,7 +38,7 @@ namespace Daldelia.WPF
             _suggestTitle.SuggestedTitles += SuggestTitle_SuggestedTitles;
             ctrlList.ContextMenuOpened += ctrlList_ContextMenuOpened;
             ctrlList.SelectionChanged += (sender, e) => EnableSelectionButtons();
-            Globals.Instance.Events.TranslationRequested += (sender, e) => Translate();
+            Globals.Instance.Events.TranslationRequested += (sender, e) => Dispatcher.BeginInvoke(new Action(Translate));
             Translate();
         }
 
