@@ -29,10 +29,12 @@ namespace Daldelia.MyUtility
     {
         private static readonly string[] SubtitleExtensions = { ".srt", ".sub", ".sami", ".sv2" };
 
-        /// <summary>True when a subtitle with the video's name lies beside it; subtitlePath is that file.</summary>
+        /// <summary>True when a subtitle with the video's name lies beside it, also with the language code the naming
+        /// setting appends ("Film.srt", "Film.en.srt"); subtitlePath is that file, the shortest name first.</summary>
         internal static bool IsSubtitleAvailable(string videoPath, out string subtitlePath)
         {
-            subtitlePath = SubtitleExtensions.Select(e => Path.ChangeExtension(videoPath, e)).FirstOrDefault(File.Exists);
+            subtitlePath = Directory.GetFiles(Path.GetDirectoryName(videoPath), Path.GetFileNameWithoutExtension(videoPath) + ".*")
+                .Where(f => SubtitleExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(f => f.Length).FirstOrDefault();
             return subtitlePath != null;
         }
     }

@@ -29,6 +29,7 @@ namespace Daldelia.WPF
 			this.SetTitle("please set your preferred video player", null, true);
 			SetupButtonsOkCancel();
 
+			videoPlayer.HideNotSelected = HideNotSelected;
 			videoPlayer.OnFirstTimeDisplayed(true);
 		}
 

@@ -242,6 +242,15 @@ namespace Daldelia.WPF
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                // The settings pages read their values once: made anew, they show this user's, not the previous one's.
+                foreach (TabItem item in tabsSettings.Items)
+                {
+                    (item.Content as IDisposable)?.Dispose();
+                    item.Content = Activator.CreateInstance(item.Content.GetType());
+                }
+                _displayedSettings.Clear();
+                btnSaveSettings.IsEnabled = false;
+                DisplaySelectedSettingsPage();
                 ShowHideMessagesTab(SettingsProvider.Properties.MessagesVisible ? Visibility.Visible : Visibility.Collapsed);
                 if (SettingsProvider.Properties.ShowDaldelia4Intro)
                     inlineWindow.ShowControl(new DialogInitialWizard { Finalizer = FinishInitialWizard });
@@ -395,8 +404,12 @@ namespace Daldelia.WPF
 
         private void tabsSettings_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (e.OriginalSource != tabsSettings)
-                return;
+            if (e.OriginalSource == tabsSettings)
+                DisplaySelectedSettingsPage();
+        }
+
+        private void DisplaySelectedSettingsPage()
+        {
             var page = (tabsSettings.SelectedItem as TabItem)?.Content as BaseSettings;
             if (page == null || _displayedSettings.Contains(page))
                 return;

@@ -56,6 +56,9 @@ namespace Daldelia.Tests.App
                 Assert.Equal(new[] { "Film CD1.pt-br.srt", "Film CD2.pt-br.srt" }, saved.Select(s => Path.GetFileName(s.SubtitlePath)));
                 Assert.Equal(new[] { "Film CD1.avi", "Film CD2.avi" }, saved.Select(s => Path.GetFileName(s.VideoPath)));
                 Assert.All(saved, s => Assert.True(File.Exists(s.SubtitlePath)));
+                string found;
+                Assert.True(SubtitleUtil.IsSubtitleAvailable(Path.Combine(folder, "Film CD2.avi"), out found));
+                Assert.Equal(saved[1].SubtitlePath, found);
             }
             finally
             {
