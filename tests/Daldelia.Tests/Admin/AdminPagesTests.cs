@@ -18,7 +18,7 @@ namespace Daldelia.Tests.Admin
     /// <summary>
     /// The admin pages as a host shows them, against the DaldeliaServer and PayPal stand-ins.
     /// </summary>
-    [Collection("PluginsCoreGlobals")]
+    [Collection("WinForms")]
     public class AdminPagesTests
     {
         public AdminPagesTests()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Daldelia.Tests.PluginsCore
 {
-    [Collection("PluginsCoreGlobals")]
+    [Collection("WinForms")]
     public class GlobalsTests
     {
         [Fact]
