@@ -1,6 +1,11 @@
+using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading;
+using Daldelia.Lib.Interfaces;
 using Xunit;
 
 namespace Daldelia.Tests.JaltaNo
@@ -100,6 +105,24 @@ namespace Daldelia.Tests.JaltaNo
             Assert.Equal(255, result.ExitCode);
             Assert.Equal("Error occured. Missing parameter: username", result.Error.Trim());
             Assert.Empty(Files(folder));
+        }
+            [Fact]
+        public void IJaltaNo_DownloadsForAnEmbeddingHostOnItsSession()
+        {
+            // An embedding host loads JaltaNo's IJaltaNo and points Daldelia.Lib's service setting at its server.
+            var settings = (ApplicationSettingsBase)typeof(Daldelia.Lib.DaldeliaSoap).Assembly.GetType("Daldelia.Lib.Properties.Settings").GetProperty("Default").GetValue(null);
+            settings["Daldelia_Lib_SubtitlesAPI_SubtitlesAPI2"] = Environment.GetEnvironmentVariable("DALDELIA_SERVER_URL");
+            var jaltaNo = (IJaltaNo)Activator.CreateInstance(Assembly.LoadFrom(JaltaNoRunner.Exe).GetType("JaltaNo.Program"), true);
+            var folder = JaltaNoRunner.Videos(BigMovie);
+            var session = Daldelia.Lib.Session.Util.LogIn("alice", "secret");
+
+            var log = new StringBuilder();
+            var written = jaltaNo.Download(session, Path.Combine(folder, BigMovie), new[] { "en" }, Encoding.UTF8, (sender, message) => log.AppendLine(message));
+
+            Assert.Equal(1, written);
+            Assert.Contains("English A.", File.ReadAllText(Path.Combine(folder, "The.Big.Movie.2009.DVDRip.en.srt")));
+            Assert.NotEqual(0, log.Length);
+            Daldelia.Lib.Session.Util.LogOut(session);
         }
     }
 }
