@@ -10,10 +10,6 @@ namespace Daldelia.Tests.App
     [Collection("App")]
     public class TranslationTests
     {
-        public TranslationTests(AppDataFixture data)
-        {
-        }
-
         [Fact]
         public void LanguagePack_TranslatesItsKeysAndFallsBackToEnglish()
         {

@@ -9,24 +9,14 @@ namespace Daldelia.Tests.Common
         [Fact]
         public void GetNext_GivesEachStatusItsNextSet()
         {
+            // The unreviewed state cannot move straight to the warning one.
             Assert.Equal(new[] { SubtitleStatus.PartiallyAuthorised, SubtitleStatus.Authorised, SubtitleStatus.Deleted },
                 SubtitleStatusValidator.GetNext(SubtitleStatus.PartiallyAuthorised));
             Assert.Equal(new[] { SubtitleStatus.PartiallyAuthorisedWarning, SubtitleStatus.Deleted },
                 SubtitleStatusValidator.GetNext(SubtitleStatus.PartiallyAuthorisedWarning));
             Assert.Equal(new[] { SubtitleStatus.Authorised, SubtitleStatus.Deleted },
                 SubtitleStatusValidator.GetNext(SubtitleStatus.Authorised));
-        }
-
-        [Fact]
-        public void GetNext_UnreviewedCannotMoveToWarning()
-        {
-            Assert.DoesNotContain(SubtitleStatus.PartiallyAuthorisedWarning,
-                SubtitleStatusValidator.GetNext(SubtitleStatus.PartiallyAuthorised));
-        }
-
-        [Fact]
-        public void GetNext_DeletedIsFinal()
-        {
+            // Deleted is final.
             Assert.Equal(new[] { SubtitleStatus.Deleted }, SubtitleStatusValidator.GetNext(SubtitleStatus.Deleted));
         }
 

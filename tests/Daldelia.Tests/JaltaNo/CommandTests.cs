@@ -15,7 +15,7 @@ namespace Daldelia.Tests.JaltaNo
     /// </summary>
     public class CommandTests
     {
-        private const string Login = " /username:alice /password:secret";
+        internal const string Login = " /username:alice /password:secret";
         internal const string BigMovie = "The.Big.Movie.2009.DVDRip.avi";
 
         internal static string[] Files(string folder)
@@ -106,7 +106,8 @@ namespace Daldelia.Tests.JaltaNo
             Assert.Equal("Error occured. Missing parameter: username", result.Error.Trim());
             Assert.Empty(Files(folder));
         }
-            [Fact]
+
+        [Fact]
         public void IJaltaNo_DownloadsForAnEmbeddingHostOnItsSession()
         {
             // An embedding host loads JaltaNo's IJaltaNo and points Daldelia.Lib's service setting at its server.

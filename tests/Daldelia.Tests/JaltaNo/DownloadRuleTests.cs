@@ -10,7 +10,7 @@ namespace Daldelia.Tests.JaltaNo
     /// </summary>
     public class DownloadRuleTests
     {
-        private const string Login = " /username:alice /password:secret /-smartDownload";
+        private const string Login = CommandTests.Login + " /-smartDownload";
 
         private static JaltaNoRunner.Result Download(string video, string switches, out string folder)
         {

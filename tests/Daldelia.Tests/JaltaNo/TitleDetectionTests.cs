@@ -17,15 +17,10 @@ namespace Daldelia.Tests.JaltaNo
         [InlineData("/v/The.Office.S02E05.HDTV.XviD.avi", true, "The Office", (byte)2, 5)]
         [InlineData("/v/Lost_1x02_[FUM].mkv", true, "Lost", (byte)1, 2)]
         [InlineData("/v/Show.Name.HDTV.S01E01.avi", false, "Show Name", null, null)]
-        public void SeriesNamesGiveTitleSeasonAndEpisode(string path, bool found, string title, byte? season, int? episode)
+        [InlineData("/v/The.Big.Movie.2009.DVDRip.XviD.avi", false, "The Big Movie ", null, null)]
+        public void NamesGiveTitleSeasonAndEpisode(string path, bool found, string title, byte? season, int? episode)
         {
             Assert.Equal(new object[] { found, title, season, episode }, Detect(path));
-        }
-
-        [Fact]
-        public void MovieNamesLoseYearAndReleaseTagsButFindNoEpisode()
-        {
-            Assert.Equal(new object[] { false, "The Big Movie ", null, null }, Detect("/v/The.Big.Movie.2009.DVDRip.XviD.avi"));
         }
     }
 }
