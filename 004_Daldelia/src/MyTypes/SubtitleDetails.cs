@@ -18,6 +18,12 @@ namespace Daldelia.MyTypes
         public double? Rate { get; set; }
 
         public int Downloads { get; set; }
+
+        /// <summary>The key of a third-party subtitle's score, as GetSubtitleScores files it.</summary>
+        internal static string Key(SubtitleProvider provider, string externalId)
+        {
+            return string.Format("{0}_{1}", (int)provider, externalId);
+        }
     }
 
     public class SubtitleDetails

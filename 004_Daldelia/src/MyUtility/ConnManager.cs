@@ -10,17 +10,21 @@ namespace Daldelia.MyUtility
     {
         private const string DefaultHost = "www.subtitle-service.example";
 
+        /// <summary>The service's host: the ConnectionArgs setting without surrounding slashes or blanks, else the default host.</summary>
+        internal static string GetHost()
+        {
+            var host = Globals.ConnectionArgs;
+            return string.IsNullOrWhiteSpace(host) ? DefaultHost : host.Trim('/', ' ');
+        }
+
         /// <summary>
         /// Resolves the host's name again (after a failed look-up or for the connection report) and records the
         /// outcome in Globals.ConnectionStrategy; false when the name does not resolve.
         /// </summary>
         internal static bool TrySetStrategy()
         {
-            var host = Globals.ConnectionArgs;
-            var source = string.IsNullOrWhiteSpace(host) ? "default host" : "ConnectionArgs setting";
-            if (string.IsNullOrWhiteSpace(host))
-                host = DefaultHost;
-            var name = new Uri("http://" + host.Trim('/', ' ')).Host;
+            var source = string.IsNullOrWhiteSpace(Globals.ConnectionArgs) ? "default host" : "ConnectionArgs setting";
+            var name = new Uri("http://" + GetHost()).Host;
             try
             {
                 var addresses = Dns.GetHostAddresses(name);

@@ -1234,7 +1234,7 @@ namespace Daldelia.MyUtility
         /// Encodings to code page.
         /// </summary>
         /// <returns></returns>
-        private int EncodingToCodePage()
+        internal static int EncodingToCodePage()
         {
             int codepage;
 
@@ -2043,17 +2043,7 @@ namespace Daldelia.MyUtility
         {
             Exception lastException = null;
 
-            string host = Globals.ConnectionArgs;
-            if (string.IsNullOrWhiteSpace(host))
-            {
-                host = "www.subtitle-service.example";
-            }
-
-            if (host.StartsWith("/") || host.StartsWith(" ")
-                || host.EndsWith("/") || host.EndsWith(" "))
-            {
-                host = host.Trim('/', ' ');
-            }
+            string host = ConnManager.GetHost();
 
             string protocol = "http";
             string serviceDefinition = "Service.svc";
@@ -2225,17 +2215,7 @@ namespace Daldelia.MyUtility
         {
             Exception lastException = null;
 
-            string host = Globals.ConnectionArgs;
-            if (string.IsNullOrWhiteSpace(host))
-            {
-                host = "www.subtitle-service.example";
-            }
-
-            if (host.StartsWith("/") || host.StartsWith(" ")
-                || host.EndsWith("/") || host.EndsWith(" "))
-            {
-                host = host.Trim('/', ' ');
-            }
+            string host = ConnManager.GetHost();
 
             string protocol = "http";
             string serviceDefinition = "Service.svc";
@@ -3174,7 +3154,7 @@ namespace Daldelia.MyUtility
                                                         Downloads = score.Value<int>("Downloads")
                                                     };
 
-                                                    string key = string.Format("{0}_{1}", (int)ss.Provider, ss.ExternalId);
+                                                    string key = SubScore.Key(ss.Provider, ss.ExternalId);
                                                     if (!dic.ContainsKey(key))
                                                     { dic.Add(key, ss); }
                                                 }

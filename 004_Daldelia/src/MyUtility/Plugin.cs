@@ -145,7 +145,7 @@ namespace Daldelia.MyUtility
             foreach (var data in results)
             {
                 SubScore score;
-                if (!scores.TryGetValue(string.Format("{0}_{1}", (int)data.SubtitleProvider.Provider, data.Subtitle.ExternalId), out score))
+                if (!scores.TryGetValue(SubScore.Key(data.SubtitleProvider.Provider, data.Subtitle.ExternalId), out score))
                     continue;
                 data.Rate = score.Rate ?? data.Rate;
                 data.Downloads = score.Downloads;

@@ -87,19 +87,8 @@ namespace Daldelia.MyUtility
         /// <summary>The encoding subtitles are saved in (the SubtitleEncoding settings).</summary>
         private static Encoding GetSubtitleEncoding()
         {
-            switch (SettingsProvider.Properties.SubtitleEncoding)
-            {
-                case Types.MySubtitleEncoding.Utf8:
-                    return Encoding.UTF8;
-                case Types.MySubtitleEncoding.Unicode:
-                    return Encoding.Unicode;
-                case Types.MySubtitleEncoding.CustomCodePage:
-                    int codePage;
-                    if (int.TryParse(SettingsProvider.Properties.SubtitleEncodingCustomCodePage, out codePage))
-                        return Encoding.GetEncoding(codePage);
-                    break;
-            }
-            return Encoding.Default;
+            int codePage = DaldeliaServerProxy.EncodingToCodePage();
+            return codePage == -1 ? Encoding.Default : Encoding.GetEncoding(codePage);
         }
 
         private static Player Find(string app)

@@ -509,7 +509,7 @@ namespace Daldelia.WPF
 
         private void ShowStatus(string text)
         {
-            Dispatcher.BeginInvoke(new Action(() => tbStatus.Text = text));
+            WpfUtility.SetTextAsync(tbStatus, text);
         }
 
         private void ShowError(bool toUser, string key, string text, Exception ex, string error = null)
