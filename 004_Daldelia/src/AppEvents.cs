@@ -58,7 +58,6 @@ namespace Daldelia
         public event EventHandler ThemeChanged;
         public event EventHandler SeenEntryUpdated;
         public event EventHandler PrimarySourceReturnedResults;
-        public event EventHandler<CancellationTokenSource> ThirdPartySearchCanceled;
 
         /// <summary>Notifications raised while nobody listened, oldest first, for the batch output to show.</summary>
         public static List<BatchNotificationArgs> BufferedBatchNotifications
@@ -178,12 +177,11 @@ namespace Daldelia
             PrimarySourceReturnedResults?.Invoke(this, EventArgs.Empty);
         }
 
-        /// <summary>Cancels the third-party search of the given token source and tells the listeners.</summary>
+        /// <summary>Cancels the third-party search of the given token source.</summary>
         public void OnThirdPartySearchCanceled(CancellationTokenSource cts)
         {
             if (cts != null && !cts.IsCancellationRequested)
                 cts.Cancel();
-            ThirdPartySearchCanceled?.Invoke(this, cts);
         }
     }
 }

@@ -128,8 +128,10 @@ namespace Daldelia.WPF
                     }));
         }
 
-        internal static void ShowConnProblem(string context, Exception ex)
+        /// <summary>Reports the problem in the diagnostics window; true when the internet connection seems to work.</summary>
+        internal static bool ShowConnProblem(string context, Exception ex)
         {
+            bool internetWorks = false;
             // Runs before the report, so the "type" line shows the strategy in effect after this
             // call.
             Daldelia.MyUtility.ConnManager.TrySetStrategy();
@@ -155,6 +157,7 @@ namespace Daldelia.WPF
                         sb.AppendLine("   exception: " + status);
 
                         var inetConn = DialogLogin.TryCheckInternetConnectionEx();
+                        internetWorks = inetConn == null;
 
                         // A null result from the connection check is reported as "OK".
                         status = inetConn != null ? inetConn.ToString() : "OK";
@@ -167,6 +170,7 @@ namespace Daldelia.WPF
                             diagnostics.Activate();
                         }
                     }));
+            return internetWorks;
         }
 
     }

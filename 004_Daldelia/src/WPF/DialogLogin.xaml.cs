@@ -118,8 +118,7 @@ namespace Daldelia.WPF
                 },
                 ex =>
                 {
-                    Debugger.ShowConnProblem("DialogLogin", ex);
-                    ShowError(ConnectionErrorText(ex));
+                    ShowError(ConnectionErrorText(ex, Debugger.ShowConnProblem("DialogLogin", ex)));
                 },
                 () => this.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -165,14 +164,14 @@ namespace Daldelia.WPF
         }
 
         /// <summary>The text of a failed call to the server, which depends on whether the internet seems to work.</summary>
-        private static string ConnectionErrorText(Exception ex)
+        private static string ConnectionErrorText(Exception ex, bool internetWorks)
         {
             var details = ex == null ? "exception ocurred" : ex.Message;
             var wex = ex as WebException;
             if (wex != null)
                 details = string.Format("{0} ({1})", ex.Message, wex.Status);
 
-            if (TryCheckInternetConnection())
+            if (internetWorks)
                 return string.Format(Globals.Instance.TranslationManager.GetText("Common_Error_DaldeliaConnectionFailedInternetSeemsWorking", "Please check your network connection. If you are still having problems please contact us and we will try to help.\n\nError details: {0}"), details);
             return string.Format(Globals.Instance.TranslationManager.GetText("Common_Error_DaldeliaConnectionFailedInternetDoesNotSeemToWork", "Please check if you have working internet connection. If you are still having problems please contact us and we will try to help.\n\nError details: {0}"), details);
         }
@@ -189,7 +188,6 @@ namespace Daldelia.WPF
                 .Select(s => s.Substring(key.Length + 1)).FirstOrDefault();
 
             Guid userId;
-            Globals.Session = args.Session;
             Globals.Username = string.IsNullOrWhiteSpace(args.Username) ? setting("DaldeliaUsername") : args.Username;
             Globals.UserId = Guid.TryParse(setting("DaldeliaUserId"), out userId) ? userId : Guid.Empty;
 
