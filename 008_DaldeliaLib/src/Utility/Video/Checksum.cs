@@ -423,11 +423,18 @@ namespace Utility.Video
             }
         }
         /// <summary>
-        /// ComputeHash2 on a worker thread, so a caller's UI stays responsive while the file is read.
+        /// ComputeHash2 on a worker thread, so a caller's UI stays responsive while the file is read;
+        /// one at a time, as the cache is not synchronised.
         /// </summary>
         public static System.Threading.Tasks.Task<string> ComputeHash2Async(string filePath)
         {
-            return System.Threading.Tasks.Task.Run(() => ComputeHash2(filePath));
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                lock (_cacheHash2)
+                {
+                    return ComputeHash2(filePath);
+                }
+            });
         }
         /// <summary>
         /// In some providers, a different hash function is needed to find a given movie, it's
