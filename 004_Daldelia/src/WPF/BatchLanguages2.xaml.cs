@@ -194,6 +194,12 @@ namespace Daldelia.WPF
 
         internal void OnBeforeBatchStart()
         {
+            // The languages page binds its boxes when first shown; a batch started before that saves the ranking
+            // as bound from the settings, not an empty one.
+            if (spLanguages.Children.Count == 0)
+            {
+                BindLanguages();
+            }
             SaveBatchLanguages();
         }
 
