@@ -6,6 +6,8 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Daldelia.Lib.Interfaces;
+using Daldelia.Tests.Lib;
+using Utility.Video;
 using Xunit;
 
 namespace Daldelia.Tests.JaltaNo
@@ -93,7 +95,23 @@ namespace Daldelia.Tests.JaltaNo
         }
 
         [Fact]
-        public void Batch_StopsWithoutUsernameOrOnAWrongPassword()
+        public void CalculateHash_PrintsTheVideoHash()
+        {
+            var video = ChecksumTests.MakeFile(5 * 1024 * 1024 + 1, 9);
+
+            var result = JaltaNoRunner.Run("CalculateHash \"" + video + "\"");
+            Assert.True(result.ExitCode == 0, result.Error);
+            Assert.Equal(Checksum.Compute(video), result.Output.Trim());
+        }
+
+        [Fact]
+        public void Info_PrintsTheVersion()
+        {
+            Assert.Equal("JaltaNo 1.0.0", JaltaNoRunner.Run("info /version").Output.Trim());
+        }
+
+        [Fact]
+        public void BatchAndWatch_StopWithoutUsernameOrOnAWrongPassword()
         {
             var folder = JaltaNoRunner.Videos(BigMovie);
 
@@ -105,6 +123,9 @@ namespace Daldelia.Tests.JaltaNo
             Assert.Equal(255, result.ExitCode);
             Assert.Equal("Error occured. Missing parameter: username", result.Error.Trim());
             Assert.Empty(Files(folder));
+
+            result = JaltaNoRunner.Run("watch " + folder + " \"*.avi\" en /-recursive");
+            Assert.Equal("Missing parameter: username", result.Error.Trim());
         }
 
         [Fact]

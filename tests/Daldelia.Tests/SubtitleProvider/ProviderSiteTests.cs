@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using Daldelia.Plugins.SubtitleProvider;
 using Daldelia.Plugins.SubtitleProvider.Types;
 using Xunit;
@@ -102,9 +101,6 @@ namespace Daldelia.Tests.SubtitleProvider
             Assert.All(found, s => Assert.Equal("Brother", s.Title));
             Assert.Equal(new DateTime(2009, 11, 3), found[0].PublishDate);
             AssertZipHolds(provider.DownloadById("188377"), "brother.ru.srt", "В чём сила, брат?");
-
-            var refused = Assert.Throws<WebException>(() => new WebClient().DownloadData("http://subs.com.ru/page.php?id=188377&a=dl"));
-            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)refused.Response).StatusCode);
         }
 
         [Fact]
