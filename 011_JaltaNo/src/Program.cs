@@ -1548,6 +1548,7 @@ namespace JaltaNo
             }
         }
 
+        [NConsoler.Action("displays information about the program")]
         public static void Info([NConsoler.Optional(false, Description = "Displays version information")] bool version)
         {
             if (version)
