@@ -133,6 +133,9 @@ namespace Daldelia.WPF
 
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                // An expired version stays behind its dialog until the user signs out.
+                if (Globals.MainForm != null && Globals.MainForm.IsVersionExpired && !(newControlType is DialogLicenseExpired))
+                    return;
                 progress.Visibility = Visibility.Hidden;
                 if (Globals.MainForm != null) Globals.MainForm.EnableDisableCustomTitlebarButtons(false);
                 EnableDialogNonDispatch(true);

@@ -46,6 +46,8 @@ namespace Daldelia.WPF
         private readonly List<BaseSettings> _displayedSettings = new List<BaseSettings>();
         private Debugger _debugger;
         private IList<string> _pendingArgs;
+        /// <summary>The free version's notice when it came during the first-run wizard: shown once the wizard is finished.</summary>
+        private DialogLicenseExpired _licenseDialogAfterWizard;
 
         public Main()
         {
@@ -79,6 +81,9 @@ namespace Daldelia.WPF
 
         internal bool IsContentRendered { get; private set; }
 
+        /// <summary>check-license said this version has expired: its dialog stays in the overlay until the user signs out.</summary>
+        internal bool IsVersionExpired { get; private set; }
+
         protected override void OnInitialized(EventArgs e)
         {
             base.OnInitialized(e);
@@ -106,6 +111,9 @@ namespace Daldelia.WPF
         /// </summary>
         internal static void InitThemes(Main main, out string primeThemeSettings, out string secondaryThemeSettings)
         {
+            // The saved theme: App.OnStartup gets here while the local settings may still be loading, and the
+            // theme first read stays for the session.
+            Task.Run(SettingsProvider.TryEnsureLocalSettingsLoadedAsync).Wait();
             var theme = SettingsProvider.Properties.AppTheme;
             var dark = Globals.IsDarkTheme;
             primeThemeSettings = dark ? "BaseDark" : "BaseLight";
@@ -152,7 +160,6 @@ namespace Daldelia.WPF
             try
             {
                 await SettingsProvider.TryEnsureLocalSettingsLoadedAsync();
-                MonitoredFolderAgent.Initialize();
 
                 var username = SettingsProvider.Properties.Username;
                 var password = SettingsProvider.Properties.Password;
@@ -219,7 +226,8 @@ namespace Daldelia.WPF
             {
                 tbUser.Text = Globals.Username;
                 List.TryDownloadNewPosterIfNeededAsync(null);
-                TryHandlePendingArgs();
+                // The seen tab shows the list of the user now signed in.
+                Globals.Instance.Events.OnSeenEntryUpdated();
             }));
         }
 
@@ -230,6 +238,8 @@ namespace Daldelia.WPF
             Globals.UserId = Guid.Empty;
             Globals.IsPremium = false;
             Globals.TrialExpired = false;
+            IsVersionExpired = false;
+            _licenseDialogAfterWizard = null;
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 tbUser.Text = null;
@@ -264,6 +274,9 @@ namespace Daldelia.WPF
             SettingsProvider.Properties.ShowDaldelia4Intro = false;
             SettingsProvider.SaveCloudAsync("Main.FinishInitialWizard");
             helpOverlay.Visibility = Visibility.Visible;
+            if (_licenseDialogAfterWizard != null)
+                inlineWindow.ShowControl(_licenseDialogAfterWizard);
+            _licenseDialogAfterWizard = null;
         }
 
         private void Events_PointsUpdated(double points, DateTime? validUntil)
@@ -278,7 +291,8 @@ namespace Daldelia.WPF
         /// <summary>
         /// Asks the server for the user's licence (after each sign-in). Its answer alone sets IsPremium and
         /// TrialExpired; without an answer the user is not premium. An expired version must be upgraded or the user
-        /// signs out; an expired trial is told once.
+        /// signs out; an expired trial is told once, after the first-run wizard. The command line waits for the answer,
+        /// and the monitored folders are watched for a premium user only.
         /// </summary>
         internal static void CheckLicense()
         {
@@ -293,20 +307,30 @@ namespace Daldelia.WPF
                     return;
                 main.Dispatcher.BeginInvoke(new Action(() =>
                 {
+                    main.IsVersionExpired = error == null && licenseMode == LICENSE_MODE_VERSION_EXPIRED;
                     main.ApplyLicense();
-                    if (!Globals.IsPremium)
+                    if (Globals.IsPremium)
+                        MonitoredFolderAgent.Initialize();
+                    else
                         main.ctrlAd.RotateAd();
+                    main.TryHandlePendingArgs();
                     if (Globals.IsPremium || error != null)
                         return;
 
-                    if (licenseMode != LICENSE_MODE_VERSION_EXPIRED)
+                    var dialog = new DialogLicenseExpired { Mode = licenseMode };
+                    if (!main.IsVersionExpired)
                     {
                         if (SettingsProvider.Properties.TrialExpiredMessageShown)
                             return;
                         SettingsProvider.Properties.TrialExpiredMessageShown = true;
                         SettingsProvider.SaveCloudAsync("Main.CheckLicense");
+                        if (SettingsProvider.Properties.ShowDaldelia4Intro)
+                        {
+                            main._licenseDialogAfterWizard = dialog;
+                            return;
+                        }
                     }
-                    main.inlineWindow.ShowControl(new DialogLicenseExpired { Mode = licenseMode });
+                    main.inlineWindow.ShowControl(dialog);
                 }));
             });
         }
@@ -351,13 +375,14 @@ namespace Daldelia.WPF
         }
 
         /// <summary>
-        /// Acts on the last command line once someone is signed in: file= searches the file's subtitles, file-play=
-        /// also downloads the first one and plays the video, dir= searches the folder in batch mode.
+        /// Acts on the last command line once someone is signed in and the licence is known (and has not expired):
+        /// file= searches the file's subtitles, file-play= also downloads the first one and plays the video, dir=
+        /// searches the folder in batch mode.
         /// </summary>
         private void TryHandlePendingArgs()
         {
             var args = _pendingArgs;
-            if (args == null || Globals.Session == Guid.Empty)
+            if (args == null || Globals.Session == Guid.Empty || !Globals.IsPremium && !Globals.TrialExpired || IsVersionExpired)
                 return;
             _pendingArgs = null;
 

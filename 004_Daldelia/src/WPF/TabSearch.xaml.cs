@@ -334,7 +334,8 @@ namespace Daldelia.WPF
             if (!tbTitle.IsKeyboardFocused || !_suggestTitle.IsReady())
                 return;
             var text = tbTitle.Text;
-            ThreadPool.QueueUserWorkItem(o => _suggestTitle.Search(text));
+            // One search at a time: they share the candidate list.
+            ThreadPool.QueueUserWorkItem(o => { lock (_suggestTitle) _suggestTitle.Search(text); });
         }
 
         private void SuggestTitle_SuggestedTitles(object sender, IEnumerable<string> titles)
