@@ -1,5 +1,6 @@
 // Stand-in data of the six subtitle websites the built-in provider plug-ins read: the subtitles listed in
-// catalogue/catalogue.txt (one a line) and their files in catalogue/files, from which the download ZIPs are made.
+// catalogue/catalogue.txt (one a line) and their files in catalogue/files, from which the download ZIPs are made;
+// the IMDb pages of a few of its titles in catalogue/imdb.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -87,6 +88,13 @@ namespace SubtitleSites
                 }
                 return ms.ToArray();
             }
+        }
+
+        /// <summary>The stored IMDb title page (imdb/&lt;id&gt;.html) or synopsis page (imdb/&lt;id&gt;.synopsis.html); null where there is none.</summary>
+        public string ImdbPage(string imdb, bool synopsis)
+        {
+            string file = Path.Combine(_dir, "imdb", imdb + (synopsis ? ".synopsis.html" : ".html"));
+            return System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : null;
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the six subtitle websites the built-in provider plug-ins (007) read: ondertitel.com,
 // www.subsynchro.com, www.subom.net, subs.com.ru, www.tvsubtitles.net and www.undertexter.se. A small HTTP
 // server on 127.0.0.1 that the plug-ins reach as their web proxy (http_proxy), so it answers for every site,
-// choosing the site by the requested host. Pages and downloads come from its catalogue (Catalogue.cs).
+// choosing the site by the requested host. Pages and downloads come from its catalogue (Catalogue.cs). It also
+// answers for www.imdb.com with the title and synopsis pages stored for a few IMDb ids (008's Nfo and Synopsis).
 //   mono SubtitleSites.exe [port (8411)] [catalogue folder (catalogue beside the exe)]
 using System;
 using System.Collections.Specialized;

@@ -1,6 +1,7 @@
 // Stand-in pages of the six subtitle websites the built-in provider plug-ins read, in the markup their
 // parsers expect, each built from the catalogue: a search lists the catalogue's subtitles that match what was
-// asked, a download is a ZIP of the stored subtitle file.
+// asked, a download is a ZIP of the stored subtitle file. Also stand-in pages of www.imdb.com for 008's Nfo and
+// Synopsis: a title page and its synopsis page, stored for a few of the catalogue's IMDb ids.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +32,7 @@ namespace SubtitleSites
                 case "subs.com.ru": return SubsComRu(request);
                 case "www.tvsubtitles.net": return TvSubtitles(request);
                 case "www.undertexter.se": return Undertexter(request);
+                case "www.imdb.com": return Imdb(request);
             }
             return Response.NotFound();
         }
@@ -257,6 +259,15 @@ namespace SubtitleSites
             }
             html.Append("</table>\n<table><tr><td><b>Översatta serier:</b></td></tr></table>\n</body></html>");
             return Response.Html(html.ToString(), Encoding.GetEncoding("iso-8859-1"));
+        }
+
+        // IMDb (read by 008, not by a provider): /title/<id> or /title/<id>/ is the title page, /title/<id>/synopsis its
+        // synopsis; an id with no stored page is not found.
+        Response Imdb(Request request)
+        {
+            Match title = Regex.Match(request.Url.AbsolutePath, @"^/title/(tt\d+)(/|/synopsis)?$");
+            string page = title.Success ? _catalogue.ImdbPage(title.Groups[1].Value, title.Groups[2].Value == "/synopsis") : null;
+            return page == null ? Response.NotFound() : Response.Html(page);
         }
     }
 }
