@@ -237,6 +237,19 @@ namespace Daldelia.SubtitleEditor
             }
         }
 
+        /// <summary>
+        /// Each time the dialog is shown, the search box has the focus with its text selected, so typing replaces it.
+        /// </summary>
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            if (Visible)
+            {
+                ActiveControl = txtFindWhat;
+                txtFindWhat.SelectAll();
+            }
+        }
+
         #endregion Events
     }
 }

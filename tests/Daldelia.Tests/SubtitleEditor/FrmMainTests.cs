@@ -209,5 +209,34 @@ namespace Daldelia.Tests.SubtitleEditor
                 frm.Dispose();
             }
         }
+
+        [Fact]
+        public void Find_OpenedAgain_HasTheSearchBoxFocusedWithItsTextSelected()
+        {
+            FrmMain frm = Open("A one and a two");
+            try
+            {
+                List<string> shown = new List<string>();
+                foreach (string word in new[] { "one", "two" })
+                {
+                    Answer(Menu(frm, 1)[0].PerformClick, f =>
+                    {
+                        TextBox box = f.Controls.OfType<TextBox>().Single();
+                        shown.Add(box.Focused + " '" + box.SelectedText + "'");
+                        // A click on Find Next takes the focus from the box (under Mono, Enter does too).
+                        box.Text = word;
+                        Button findNext = (Button)f.AcceptButton;
+                        findNext.Focus();
+                        findNext.PerformClick();
+                        f.CancelButton.PerformClick();
+                    });
+                }
+                Assert.Equal(new[] { "True ''", "True 'one'" }, shown);
+            }
+            finally
+            {
+                frm.Dispose();
+            }
+        }
     }
 }
