@@ -65,7 +65,7 @@ namespace LibTour
             string address = isAddress ? idOrAddress : "http://www.imdb.com/title/" + idOrAddress + "/";
             Print("NFO", isAddress ? new Nfo(address).GetInfo() : Daldelia.Lib.IMDB.Util.GetNfo(idOrAddress));
             Print("Title", Nfo.GetTitle(address));
-            Print("Synopsis", Synopsis.Get(idOrAddress));
+            Print("Synopsis", Synopsis.Get(idOrAddress.TrimEnd('/')));
             return 0;
         }
 
