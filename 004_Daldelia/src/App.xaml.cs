@@ -384,9 +384,8 @@ namespace Daldelia
                 return;
             }
 
-            // Leaves as soon as the window has rendered or both tasks are done, whichever comes
-            // first.
-            while (!app.IsContentRendered && !AllTasksDone)
+            // Leaves only once the window has rendered and both tasks are done.
+            while (!app.IsContentRendered || !AllTasksDone)
             {
                 Thread.Sleep(50);
                 continue;
