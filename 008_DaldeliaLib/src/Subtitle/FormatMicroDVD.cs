@@ -24,7 +24,7 @@ namespace Daldelia.Lib.Subtitle
             while ((line = stream.ReadLine()) != null)
             {
                 line = line.Trim();
-                // Lazy digit groups may match empty, and float.Parse then throws on "{}{}"; a line
+                // Lazy digit groups may match empty, and an empty one leaves its time at zero; a line
                 // with zero or several frame pairs keeps both times at zero.
                 MatchCollection mc = Regex.Matches(line, "{(?<begin>\\d*?)}{(?<end>\\d*?)}");
 
@@ -32,14 +32,14 @@ namespace Daldelia.Lib.Subtitle
                 TimeSpan end = TimeSpan.Zero;
                 if (mc.Count == 1)
                 {
-                    float beginFloat = float.Parse(mc[0].Groups["begin"].Value);
+                    float beginFloat = mc[0].Groups["begin"].Value.Length > 0 ? float.Parse(mc[0].Groups["begin"].Value) : -1;
                     // Without a positive fps the time stays at zero.
                     if (beginFloat >= 0 && fps > 0)
                     {
                         begin = TimeSpan.FromSeconds(beginFloat / fps);
                     }
 
-                    float endFloat = float.Parse(mc[0].Groups["end"].Value);
+                    float endFloat = mc[0].Groups["end"].Value.Length > 0 ? float.Parse(mc[0].Groups["end"].Value) : -1;
                     if (endFloat >= 0 && fps > 0)
                     {
                         end = TimeSpan.FromSeconds(endFloat / fps);

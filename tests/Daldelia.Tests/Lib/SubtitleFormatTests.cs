@@ -41,6 +41,11 @@ namespace Daldelia.Tests.Lib
             Assert.Equal(2, dialogs.Length);
             Assert.Equal(TimeSpan.Zero, dialogs[1].Start);
             Assert.Equal(new[] { "Second" }, dialogs[1].Lines);
+
+            // An empty frame field leaves that time at zero instead of failing the whole read.
+            dialogs = Read(SubtitleType.Sub, "{}{300}Third", 25);
+            Assert.Equal(TimeSpan.Zero, dialogs[0].Start);
+            Assert.Equal(TimeSpan.FromSeconds(12), dialogs[0].End);
         }
 
         [Fact]

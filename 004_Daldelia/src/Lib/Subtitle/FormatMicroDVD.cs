@@ -35,8 +35,8 @@ namespace Daldelia.Lib.Subtitle
       { // read each line from stream
         line = line.Trim();
 
-        // This matches "{begin}{end}". Either group can be empty, and then float.Parse throws and
-        // the whole read fails.
+        // This matches "{begin}{end}". Either group can be empty, and then that time stays at
+        // zero.
         MatchCollection mc = Regex.Matches(line, @"{(?<begin>\d*?)}{(?<end>\d*?)}");
 
         TimeSpan start = TimeSpan.Zero;
@@ -46,7 +46,7 @@ namespace Daldelia.Lib.Subtitle
         // zero times.
         if (mc.Count == 1)
         { // only TIME is in the line
-          float startFrame = float.Parse(mc[0].Groups["begin"].Value);
+          float startFrame = mc[0].Groups["begin"].Value.Length > 0 ? float.Parse(mc[0].Groups["begin"].Value) : -1;
           if ((startFrame >= 0) && (fps > 0))
           {
             // This converts a frame number to seconds. For example, frame 250 at 25 fps is 10 s.
@@ -54,7 +54,7 @@ namespace Daldelia.Lib.Subtitle
             start = TimeSpan.FromSeconds(startFrame / fps);
           }
 
-          float endFrame = float.Parse(mc[0].Groups["end"].Value);
+          float endFrame = mc[0].Groups["end"].Value.Length > 0 ? float.Parse(mc[0].Groups["end"].Value) : -1;
           if ((endFrame >= 0) && (fps > 0))
           {
             end = TimeSpan.FromSeconds(endFrame / fps);
