@@ -55,7 +55,7 @@ namespace Daldelia.Tests.Lib
 
             Assert.Equal(2, dialogs.Length);
             Assert.Equal(new[] { "One", "Two" }, dialogs[0].Lines);
-            Assert.Equal(TimeSpan.FromMilliseconds(1050), dialogs[0].Start);
+            Assert.Equal(TimeSpan.FromMilliseconds(1500), dialogs[0].Start);
             Assert.Equal(TimeSpan.FromMinutes(1), dialogs[1].Start);
             Assert.Null(BaseSubtitle.Create(SubtitleType.Ass));
         }

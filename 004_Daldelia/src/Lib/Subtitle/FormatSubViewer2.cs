@@ -102,8 +102,8 @@ namespace Daldelia.Lib.Subtitle
     private static TimeSpan ParseTime( string time )
     {
       TimeSpan ts = TimeSpan.FromTicks( 0 );
-      // The last group here is hundredths, but it is added as milliseconds. For example,
-      // "00:00:01.50" gives 1.050 s, not 1.5 s.
+      // The last group here is hundredths, so it is scaled to milliseconds. For example,
+      // "00:00:01.50" gives 1.5 s.
       MatchCollection mc = Regex.Matches( time, @"(?<hh>\d*?):(?<mm>\d*?):(?<ss>\d*?).(?<mmm>\d*?)$" );
       if( mc.Count == 1 )
       {
@@ -137,7 +137,7 @@ namespace Daldelia.Lib.Subtitle
 
         if( match.Groups["mmm"].Success )
         {
-          ts = ts.Add( TimeSpan.FromMilliseconds( int.Parse( match.Groups["mmm"].Value ) ) );
+          ts = ts.Add( TimeSpan.FromMilliseconds( int.Parse( match.Groups["mmm"].Value ) * 10 ) );
         }
         else
         {
