@@ -51,6 +51,8 @@ namespace Daldelia.MyUtility {
                     sbRequest.Append("\r\n");
                     sbRequest.AppendFormat("Content-Length: {0}", content.Length);
                     sbRequest.Append("\r\n");
+                    sbRequest.Append("Connection: close");
+                    sbRequest.Append("\r\n");
                     // The empty line ends the header block; without it the server would read the
                     // body as headers.
                     sbRequest.Append("\r\n");
@@ -70,12 +72,16 @@ namespace Daldelia.MyUtility {
                     httpSocket.Send(lstBytes.ToArray());
                     byte[] buffer = new byte[1024 * 8];
                     httpSocket.ReceiveBufferSize = buffer.Length;
-                    // A single Receive call is made, so at most 8192 bytes are read and a response
-                    // split across TCP segments is truncated.
-                    int received = httpSocket.Receive(buffer);
+                    // Receive is repeated until the server closes the connection, so a response
+                    // split across TCP segments is read whole.
+                    var data = new MemoryStream();
+                    int received;
+                    while ((received = httpSocket.Receive(buffer)) > 0) {
+                        data.Write(buffer, 0, received);
+                    }
                     httpSocket.Shutdown(SocketShutdown.Both);
                     httpSocket.Close();
-                    var resp = encoding.GetString(buffer, 0, received);
+                    var resp = encoding.GetString(data.ToArray());
                     // The status check is a substring test on the whole text, so "200 OK"
                     // appearing anywhere in the response passes.
                     if (!resp.Contains("200 OK")) {
@@ -152,6 +158,8 @@ namespace Daldelia.MyUtility {
                     sbRequest.Append("\r\n");
                     sbRequest.AppendFormat("Content-Length: {0}", content.Length);
                     sbRequest.Append("\r\n");
+                    sbRequest.Append("Connection: close");
+                    sbRequest.Append("\r\n");
                     sbRequest.Append("\r\n");
                     var header = encoding.GetBytes(sbRequest.ToString());
                     var lstBytes = new List<byte>(header.Length + content.Length);
@@ -171,12 +179,17 @@ namespace Daldelia.MyUtility {
                     await Task.Factory.FromAsync(iasyncResult, sender.EndSend);
                     byte[] bytes = new byte[1024 * 8];
                     sender.ReceiveBufferSize = bytes.Length;
-                    iasyncResult = sender.BeginReceive(bytes, 0, bytes.Length, SocketFlags.None, nullOp, sender);
-                    // As in Send, only one receive of up to 8192 bytes is read.
-                    int bytesRec = await Task.Factory.FromAsync(iasyncResult, sender.EndReceive);
+                    // As in Send, receives are repeated until the server closes the connection.
+                    var data = new MemoryStream();
+                    int bytesRec;
+                    do {
+                        iasyncResult = sender.BeginReceive(bytes, 0, bytes.Length, SocketFlags.None, nullOp, sender);
+                        bytesRec = await Task.Factory.FromAsync(iasyncResult, sender.EndReceive);
+                        data.Write(bytes, 0, bytesRec);
+                    } while (bytesRec > 0);
                     sender.Shutdown(SocketShutdown.Both);
                     sender.Close();
-                    var resp = encoding.GetString(bytes, 0, bytesRec);
+                    var resp = encoding.GetString(data.ToArray());
                     if (!resp.Contains("200 OK")) {
                         return null;
                     }
