@@ -49,6 +49,7 @@ namespace Daldelia.MyUtility
                 {
                     watcher.EnableRaisingEvents = false;
                     watcher.Created -= fsw_Created;
+                    watcher.Renamed -= fsw_Renamed;
                     watcher.Changed -= fsw_Changed;
                     watcher.Dispose();
                 }
@@ -72,6 +73,7 @@ namespace Daldelia.MyUtility
 
                             var watcher = new FileSystemWatcher(folder, "*.*");
                             watcher.Created += fsw_Created;
+                            watcher.Renamed += fsw_Renamed;
                             watcher.Changed += fsw_Changed;
                             watcher.IncludeSubdirectories = SettingsProvider.Properties.BatchScanRecursive;
                             // FileName raises Created for new files. Attributes raises Changed
@@ -234,9 +236,12 @@ namespace Daldelia.MyUtility
         {
             // Cheap checks come first. A path seen before, an unsupported type or an ignored name
             // never starts a thread.
-            if (_handledFiles.ContainsKey(path))
+            lock (_handledFiles)
             {
-                return;
+                if (_handledFiles.ContainsKey(path))
+                {
+                    return;
+                }
             }
 
             if (!Globals.IsVideoFileSupported(path))
@@ -255,7 +260,10 @@ namespace Daldelia.MyUtility
             {
                 // A second watcher event for the same path can reach this line concurrently, and
                 // the empty catch absorbs the duplicate-key exception.
-                _handledFiles.Add(path, false);
+                lock (_handledFiles)
+                {
+                    _handledFiles.Add(path, false);
+                }
             }
             catch { }
 
@@ -271,7 +279,13 @@ namespace Daldelia.MyUtility
         static void SearchSubtitles(string file)
         {
             // Only paths registered by FileNotification are searched.
-            if (!_handledFiles.ContainsKey(file))
+            bool registered;
+            lock (_handledFiles)
+            {
+                registered = _handledFiles.ContainsKey(file);
+            }
+
+            if (!registered)
             {
                 return;
             }
@@ -297,7 +311,10 @@ namespace Daldelia.MyUtility
             lock (_searchLocker)
             {
                 // mark as handled
-                _handledFiles[file] = true;
+                lock (_handledFiles)
+                {
+                    _handledFiles[file] = true;
+                }
 
                 try
                 {    
