@@ -77,8 +77,9 @@ namespace Daldelia.MyUtility
                 {
                     string key = null;
                     
-                    // Reads a flat stream of name/value pairs. Null values and nested object
-                    // markers are skipped, and a value is applied only right after its name.
+                    // Reads a flat stream of name/value pairs. Null values, nested object markers
+                    // and the embedded type marker are skipped, and a value is applied only right
+                    // after its name.
                     while (reader.Read())
                     {
                         object value = reader.Value;
@@ -97,7 +98,7 @@ namespace Daldelia.MyUtility
                         {
                             key = reader.Value as string;
                         }
-                        else if(!string.IsNullOrWhiteSpace(key))
+                        else if(!string.IsNullOrWhiteSpace(key) && key != "$type")
                         {
                             if (_values.ContainsKey(key))
                             {
