@@ -335,6 +335,7 @@ namespace Daldelia.MyUtility
                         }
                         else
                         {
+                            subtitleProviderException = null;
                             break;
                         }
                     }
