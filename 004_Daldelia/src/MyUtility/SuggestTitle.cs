@@ -32,6 +32,7 @@ namespace Daldelia.MyUtility
         {
             _currentContext = Guid.Empty;
             _lstCandidates.Clear();
+            _previousSearch = null;
         }
         
         /// <summary>
@@ -117,7 +118,7 @@ namespace Daldelia.MyUtility
             }
             // Quotes, hyphens and brackets become spaces, so "Spider-Man" is searched as the words
             // "Spider" and "Man".
-            title = Regex.Replace(title, "['\"-\\(\\)]", " ");
+            title = Regex.Replace(title, "['\"\\-\\(\\)]", " ");
             if (title.Length <= 2)
             {
                 if (_lstCandidates.Count > 0)
@@ -163,6 +164,10 @@ namespace Daldelia.MyUtility
                     lstPros.Add(word);
                 }
             }
+            if (lstPros.Count > 0)
+            {
+                words = lstPros.ToArray();
+            }
             lock (this)
             {
                 if (_previousSearch == null)
@@ -206,7 +211,7 @@ namespace Daldelia.MyUtility
         /// this waits up to 10 × 100 ms = 1 s and then gives up, leaving the candidates unchanged
         /// and _previousSearch unset.
         /// </summary>
-        private async void DoInitialSearchFromFile(Guid context, string searchWord)
+        private void DoInitialSearchFromFile(Guid context, string searchWord)
         {
             var lstCandidates = new List<string>();
             if (_fileUpdateInProgress)
@@ -216,16 +221,20 @@ namespace Daldelia.MyUtility
                 const int waitInMilli = 100;
                 for (int i = 0; i < maxCounter; i++)
                 {
-                    await Task.Delay(TimeSpan.FromMilliseconds(waitInMilli));
+                    Task.Delay(TimeSpan.FromMilliseconds(waitInMilli)).Wait();
                     if (!_fileUpdateInProgress)
                     {
                         break;
                     }
                 }
             }
-            // still in progress, give up, no previous search will be saved
-            if (_fileUpdateInProgress)
+            // still in progress or no cache file, give up, no previous search will be saved
+            if (_fileUpdateInProgress || !File.Exists(SourceFile))
             {
+                if (_currentContext == context)
+                {
+                    _currentContext = Guid.Empty;
+                }
                 return;
             }
             using (var stream = new StreamReader(SourceFile))
