@@ -19,6 +19,7 @@ namespace Daldelia.WPF
     {
         private bool _initialized;
         private bool _isDisposed;
+        private int _bindVersion;
 
         public BatchFolders()
         {
@@ -41,6 +42,7 @@ namespace Daldelia.WPF
 
         private void BindFoldersAsync()
         {
+            Interlocked.Increment(ref _bindVersion);
             ThreadPool.QueueUserWorkItem(o =>
             {
                 BindFoldersSync();
@@ -58,6 +60,7 @@ namespace Daldelia.WPF
 
         private void BindFoldersSync()
         {
+            int version = Volatile.Read(ref _bindVersion);
             string[] str = SettingsProvider.Properties.BatchFolders;
 
             List<FolderEntry> lstFolders = new List<FolderEntry>();
@@ -82,7 +85,11 @@ namespace Daldelia.WPF
             // Directory.Exists runs on a pool thread so slow or unreachable paths don't freeze the
             // UI; the list controls may only be touched on the dispatcher thread, hence the
             // marshal back.
-            Dispatcher.Invoke(() => BindFoldersUi(lstFolders));
+            Dispatcher.Invoke(() =>
+            {
+                // Only the most recently requested rebind may update the list box.
+                if (version == Volatile.Read(ref _bindVersion)) BindFoldersUi(lstFolders);
+            });
         }
 
         private void BindFoldersUi(List<FolderEntry> lstFolders)
@@ -208,22 +215,17 @@ namespace Daldelia.WPF
 
             var lstFoldersTo = new List<string>();
 
-            // The kept list comes from the list box items, not from settings, so it follows the
-            // displayed order and leaves out the placeholder and anything without a path in Tag.
-            for (int i = 0; i < lbFolders.Items.Count; i++)
+            // The kept list comes from the stored settings, not from the list box, so a folder
+            // added while a rebind is still pending is kept; blank entries are left out.
+            string[] str = SettingsProvider.Properties.BatchFolders ?? new string[0];
+            for (int i = 0; i < str.Length; i++)
             {
-                ListFolderItem lfi = lbFolders.Items[i] as ListFolderItem;
-                if (lfi != null)
+                string path = str[i];
+                if (!String.IsNullOrWhiteSpace(path))
                 {
-                    string path = lfi.Tag as string;
-                    if (!String.IsNullOrWhiteSpace(path))
+                    if (!hashSelected.ContainsKey(path.ToLowerInvariant()))
                     {
-                        path = path.ToLowerInvariant();
-
-                        if (!hashSelected.ContainsKey(path))
-                        {
-                            lstFoldersTo.Add(lfi.Tag as string);
-                        }
+                        lstFoldersTo.Add(path);
                     }
                 }
             }
