@@ -22,6 +22,8 @@ namespace Daldelia.WPF
 
         private bool _isDisposed;
 
+        private readonly object _bindLock = new object();
+
         #endregion
 
         #region Constructors
@@ -62,6 +64,8 @@ namespace Daldelia.WPF
 
         private void BindFoldersSync()
         {
+            lock (_bindLock)
+            {
             string[] settingFolders = SettingsProvider.Properties.BatchMonitoredFolders;
 
             List<FolderEntry> lstFolders = new List<FolderEntry>();
@@ -84,6 +88,7 @@ namespace Daldelia.WPF
             }
 
             Dispatcher.Invoke(() => BindFoldersUi(lstFolders));
+            }
         }
 
         private void BindFoldersUi(List<FolderEntry> lstFolders)
@@ -187,23 +192,21 @@ namespace Daldelia.WPF
                 dicRemoveDirs.Add(tag, true);
             }
 
-            // The new list is rebuilt from the displayed items, keeping their order; entries
-            // without a Tag, such as the placeholder, are dropped.
+            // The new list is rebuilt from the stored settings, keeping their order; blank
+            // entries are dropped.
             List<string> newFolders = new List<string>();
-            for (int i = 0; i < lbFolders.Items.Count; i++)
+            var settingsDirs = SettingsProvider.Properties.BatchMonitoredFolders ?? new string[0];
+            for (int i = 0; i < settingsDirs.Length; i++)
             {
-                ListFolderItem folder = lbFolders.Items[i] as ListFolderItem;
-                if (null == folder) continue;
+                string path = settingsDirs[i];
+                if (string.IsNullOrWhiteSpace(path)) continue;
 
-                string tag = folder.Tag as string;
-                if (string.IsNullOrWhiteSpace(tag)) continue;
-
-                tag = tag.ToLowerInvariant();
+                string tag = path.ToLowerInvariant();
                 // Every entry whose path matches a selected one ignoring case is removed, not just
                 // the selected item.
                 if (dicRemoveDirs.ContainsKey(tag)) continue;
 
-                newFolders.Add(folder.Tag as string);
+                newFolders.Add(path);
             }
 
             SettingsProvider.Properties.BatchMonitoredFolders = newFolders.ToArray();
