@@ -79,7 +79,12 @@ namespace Daldelia.WPF
             // placement keep the view scrolled to the newest line.
             tbOutput.Dispatcher.Invoke(new System.Action(() =>
             {
-                tbOutput.Text = _sbOutput.ToString();
+                string text;
+                lock (_sbOutput)
+                {
+                    text = _sbOutput.ToString();
+                }
+                tbOutput.Text = text;
                 tbOutput.Focus();
                 tbOutput.CaretIndex = tbOutput.Text.Length;
                 tbOutput.ScrollToEnd();
