@@ -172,7 +172,8 @@ namespace Daldelia.WPF
 		{
 			if(e.Key == Key.Return)
 			{
-				NavigateToGoogle();
+				if(btnSearch.IsEnabled)
+					NavigateToGoogle();
 				e.Handled = true;
 			}
 		}
