@@ -271,7 +271,7 @@ namespace Daldelia.WPF {
                     DialogMessage.ShowInfo("Search history was cleared.", null, "Success", null);
                 }
                 catch(Exception ex) {
-                    DialogMessage.ShowError("Error", ex.Message);
+                    DialogMessage.ShowError("Error", "{0}", ex.Message);
                 }
             }
             else {

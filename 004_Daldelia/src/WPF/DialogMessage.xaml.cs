@@ -164,7 +164,7 @@ namespace Daldelia.WPF
                 }
             }
 
-            DialogMessage.ShowError(title, sb.ToString());
+            DialogMessage.ShowError(title, "{0}", sb.ToString());
         }
 
         public static void ShowInfo(String msg, Action<DialogMessage> customOnShown = null, String title = null, Action okHandler = null, params object[] args)
