@@ -133,10 +133,10 @@ namespace Daldelia.WPF {
 
                 } else {
                     this.Dispatcher.BeginInvoke(new Action(delegate {
-                        using(var browser = new SimpleBrowser()) {
-                            browser.SearchResults += browser_SearchResults;
-                            browser.Navigate(string.Format("https://www.google.com/search?q={0}+site:imdb.com", M.M9(tbTitle.Text)));
-                        }
+                        // Disposed by browser_SearchResults once the results have arrived.
+                        var browser = new SimpleBrowser();
+                        browser.SearchResults += browser_SearchResults;
+                        browser.Navigate(string.Format("https://www.google.com/search?q={0}+site:imdb.com", M.M9(tbTitle.Text)));
                     }));
 
                 }
