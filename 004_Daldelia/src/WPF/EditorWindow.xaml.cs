@@ -51,12 +51,16 @@ namespace Daldelia.WPF
             string error;
 
             TransUserDetails transUserDetails = null;
-            // The server call runs off the UI thread. The field it fills is read only after the
-            // await, back on the UI thread.
+            TransDetails[] loadedTransDetails = null;
+            // The server call runs off the UI thread. The list it fills is copied to the field
+            // after the await, back on the UI thread, only if the language is still selected.
             await System.Threading.Tasks.Task.Run(() =>
             {
-                result = Globals.DaldeliaServerProxyInstance.GetLatestTranslation(selectedLanguage.Code, out _selectedTransDetails, out transUserDetails, out error);
+                result = Globals.DaldeliaServerProxyInstance.GetLatestTranslation(selectedLanguage.Code, out loadedTransDetails, out transUserDetails, out error);
             });
+
+            if (cbLanguages.SelectedItem != selectedLanguage) return;
+            _selectedTransDetails = loadedTransDetails;
 
             grid.ItemsSource = _selectedTransDetails;
 
