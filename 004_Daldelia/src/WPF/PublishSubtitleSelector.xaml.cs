@@ -311,16 +311,19 @@ namespace Daldelia.WPF
         /// </summary>
         private void SetRemoveVisibility()
         {
+            int lastPart = container.RowDefinitions.Count - 2;
+            while (lastPart > 0 && container.RowDefinitions[lastPart].Tag as string == "removed")
+                lastPart--;
             foreach (var child in MyUtil.WpfUtility.FindVisualChildren<Button>(container))
             {
                 var tag = child.Tag as object[];
                 if (tag != null && tag.Length == 2 && string.Compare(tag[0] as string, "remove") == 0)
                 {
                     int row = (int)tag[1];
-                    // Only the row just above the trailing empty template may be removed, so parts
-                    // are taken off from the end; with the first entry and one template (Count 2)
+                    // Only the last remaining part above the trailing empty template may be removed,
+                    // so parts are taken off from the end; with the first entry and one template
                     // nothing is removable.
-                    if (container.RowDefinitions.Count > 2 && row == container.RowDefinitions.Count - 2)
+                    if (lastPart > 0 && row == lastPart)
                         child.Visibility = Visibility.Visible;
                     else child.Visibility = Visibility.Collapsed;
                 }
