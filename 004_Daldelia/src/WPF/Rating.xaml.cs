@@ -62,7 +62,7 @@ namespace Daldelia.WPF
         {
             InitializeComponent();
             // Hidden until DrawStars finds a rate to show.
-            this.Visibility = System.Windows.Visibility.Collapsed;
+            this.Visibility = System.Windows.Visibility.Hidden;
         }
 
         /// <summary>
