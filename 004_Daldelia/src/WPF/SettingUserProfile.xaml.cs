@@ -137,8 +137,8 @@ namespace Daldelia.WPF
             var emailChanged = false;
 
             // Non-blank text with no loaded details counts as a change. Blank text counts only
-            // when details are loaded and differ from the exact text, so clearing the box is
-            // submitted.
+            // when loaded details hold an email that differs from the exact text, so clearing
+            // the box is submitted.
             if (!string.IsNullOrWhiteSpace(tbEmail.Text))
             {
                 if (_userInfo == null)
@@ -152,7 +152,7 @@ namespace Daldelia.WPF
             }
             else
             {
-                if (_userInfo != null && _userInfo.Email != tbEmail.Text)
+                if (_userInfo != null && !string.IsNullOrEmpty(_userInfo.Email) && _userInfo.Email != tbEmail.Text)
                 {
                     emailChanged = true;
                 }
