@@ -519,7 +519,7 @@ namespace Daldelia.WPF {
         /// marked handled so it is not processed further.
         /// </summary>
         private void TabSeen_PreviewKeyUp(object sender, KeyEventArgs e) {
-            if (e.Key == Key.Delete) {
+            if (e.Key == Key.Delete && !(e.OriginalSource is TextBox)) {
                 e.Handled = true;
                 DeleteSelectedRow();
             }
