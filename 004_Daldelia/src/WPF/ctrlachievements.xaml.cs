@@ -49,6 +49,7 @@ namespace Daldelia.WPF
             foreach (var uiElement in birthdayTrophies)
             {
                 uiElement.Visibility = Visibility.Collapsed;
+                uiElement.IsEnabled = true;
             }
 
             var index = this.UserAge;
