@@ -392,6 +392,7 @@ namespace Daldelia.WPF
                     _bgPoster.CacheOption = BitmapCacheOption.OnLoad;
                     _bgPoster.StreamSource = memStream;
                     _bgPoster.EndInit();
+                    _bgPoster.Freeze();
                 }
             }
             catch (Exception ex)
