@@ -289,12 +289,14 @@ namespace Daldelia.Plugins.SubtitleProvider
 
             // language, year, discs, season, episode
 
+            bool filterUsedLang = false;
             bool matchLang = false;
             foreach (SearchFilter f in filter)
             {
                 SearchFilterLanguage langFilter = f as SearchFilterLanguage;
                 if (langFilter != null)
                 {
+                    filterUsedLang = true;
                     if (langFilter.Language == subtitle.Language)
                     {
                         matchLang = true;
@@ -303,7 +305,7 @@ namespace Daldelia.Plugins.SubtitleProvider
                 }
             }
 
-            if (!matchLang)
+            if (filterUsedLang && !matchLang)
             {
                 return false;
             }

@@ -15,7 +15,7 @@ namespace Daldelia.Tests.SubtitleProvider
             SearchFilter dutch = new SearchFilterLanguage(Language.Dutch);
 
             Assert.True(DoesMatchFilter(subtitle, new[] { new SearchFilterLanguage(Language.English), dutch }));
-            Assert.False(DoesMatchFilter(subtitle, new SearchFilter[] { new SearchFilterYear(2010) }));
+            Assert.True(DoesMatchFilter(subtitle, new SearchFilter[] { new SearchFilterYear(2010) }));
             Assert.True(DoesMatchFilter(subtitle, new[] { dutch, new SearchFilterYear(2010), new SearchFilterSeason(2), new SearchFilterEpisode(5), new SearchFilterDiscs(1) }));
             Assert.False(DoesMatchFilter(subtitle, new[] { dutch, new SearchFilterYear(2011) }));
             Assert.False(DoesMatchFilter(subtitle, new[] { dutch, new SearchFilterSeason(1) }));
