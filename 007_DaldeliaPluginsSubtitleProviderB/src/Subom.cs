@@ -111,9 +111,8 @@ namespace Daldelia.Plugins.SubtitleProvider.BuiltIn
 
             if (episode.HasValue)
             {
-                // The episode tag is appended with no season check. An episode without a season
-                // gives "ShowE05", with no space before it.
-                sb.AppendFormat("E{0:00}", episode.Value);
+                // An episode without a season gives "Show E05", with a space before it.
+                sb.AppendFormat(season.HasValue ? "E{0:00}" : " E{0:00}", episode.Value);
             }
 
             // page is not used
