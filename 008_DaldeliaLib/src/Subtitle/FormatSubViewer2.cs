@@ -95,7 +95,7 @@ namespace Daldelia.Lib.Subtitle
         }
 
         /// <summary>
-        /// Parses "h:m:s.ff"; the fraction is added as milliseconds, so ".50" gives 50 ms. Any
+        /// Parses "h:m:s.ff"; the fraction is read as hundredths of a second, so ".50" gives 500 ms. Any
         /// other shape gives zero.
         /// </summary>
         private static TimeSpan ParseTime(string time)
@@ -140,7 +140,7 @@ namespace Daldelia.Lib.Subtitle
                 // Milis
                 if (m.Groups["mmm"].Success)
                 {
-                    span = span.Add(TimeSpan.FromMilliseconds(int.Parse(m.Groups["mmm"].Value)));
+                    span = span.Add(TimeSpan.FromMilliseconds(int.Parse(m.Groups["mmm"].Value) * 10));
                 }
                 else
                 {
