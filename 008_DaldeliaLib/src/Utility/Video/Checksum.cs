@@ -291,8 +291,8 @@ namespace Utility.Video
             Process proceso = Process.Start(psi);
             if (proceso != null)
             {
-                // The buffer only sets MemoryStream capacity; a fixed-size MemoryStream throws if
-                // a write would pass 5 MB, and a stream under 5 MB gives a shorter array from
+                // The buffer only sets MemoryStream capacity; each read is capped at the room left
+                // in the fixed-size 5 MB stream, and a stream under 5 MB gives a shorter array from
                 // ToArray.
                 byte[] buffer = new byte[5 * 1024 * 1024];//5 MB
                 BinaryReader br = new BinaryReader(proceso.StandardOutput.BaseStream);
@@ -303,7 +303,7 @@ namespace Utility.Video
                     int count = 0;
                     while (true)
                     {
-                        int n = br.Read(chunk, 0, chunk.Length);
+                        int n = br.Read(chunk, 0, Math.Min(chunk.Length, buffer.Length - count));
                         if (n == 0)
                         {
                             break;
@@ -328,6 +328,19 @@ namespace Utility.Video
                     br.Close();
                     buffer = ms.ToArray();
                     ms.Close();
+                }
+                catch
+                {
+                    try
+                    {
+                        // the process may already have exited
+                        proceso.Kill();
+                    }
+                    catch
+                    {
+                    }
+                    proceso.Dispose();
+                    throw;
                 }
                 finally
                 {
@@ -630,8 +643,8 @@ namespace Utility.Video
                 byte[] firstBytes = new byte[DATA_SIZE];
                 {
                     BinaryReader br = new BinaryReader(proceso.StandardOutput.BaseStream);
-                    // Capacity is fixed at 128 KB, so the first chunk fills it and the loop stops
-                    // after one read.
+                    // Capacity is fixed at 128 KB, so each read is capped at the room left and the
+                    // loop stops once it is full.
                     MemoryStream ms = new MemoryStream(firstBytes);
                     try
                     {
@@ -640,7 +653,7 @@ namespace Utility.Video
                         while (true)
                         {
                             //leer DATA_SIZE longitud de bytes
-                            int n = br.Read(chunk, 0, chunk.Length);
+                            int n = br.Read(chunk, 0, Math.Min(chunk.Length, firstBytes.Length - count));
                             if (n == 0)
                             {
                                 //no hay bytes qu eleer, estamos al final
@@ -668,6 +681,19 @@ namespace Utility.Video
                         br.Close();
                         firstBytes = ms.ToArray();
                         ms.Close();
+                    }
+                    catch
+                    {
+                        try
+                        {
+                            // the process may already have exited
+                            proceso.Kill();
+                        }
+                        catch
+                        {
+                        }
+                        proceso.Dispose();
+                        throw;
                     }
                     finally
                     {
