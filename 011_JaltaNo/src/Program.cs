@@ -69,6 +69,7 @@ namespace JaltaNo
         static List<DirectoryInfo> _ignoreDirectories;
         static Daldelia.Lib.Types.EventHandler.WriteLogHandler _writeLogHandler;
         static bool? _isRunningOnMono = null;
+        static readonly object _watchLock = new object();
         #endregion
 
         #region Properties
@@ -508,9 +509,11 @@ namespace JaltaNo
             int result = -1;
             while (true)
             {
-                // Runs for the single file, with guessing as configured, skipRecentlySearched on,
-                // downloadOnlyLinked off, and the banner suppressed.
-                result = Program.DownloadBatchInternal(null, null, _argLanguages, false, _argPriority, _argUsername, _argPassword, _argAlwaysAppendLanguageCode, _argEncoding, _argSmartDownload, _argLogPath, _argLogLevel, _argReduceLanguageDownloads, _argLinkedSubtitlesHavePriority, false, _argGuessTitle, fullPath, true, false, false);
+                // Runs for the single file, with guessing as configured, skipRecentlySearched on
+                // for the first attempt only, downloadOnlyLinked off, and the banner suppressed.
+                // Watcher threads run one at a time because the search history is shared.
+                lock (_watchLock)
+                    result = Program.DownloadBatchInternal(null, null, _argLanguages, false, _argPriority, _argUsername, _argPassword, _argAlwaysAppendLanguageCode, _argEncoding, _argSmartDownload, _argLogPath, _argLogLevel, _argReduceLanguageDownloads, _argLinkedSubtitlesHavePriority, false, _argGuessTitle, fullPath, totalAttempts == 0, false, false);
                 // A negative result means an error, a positive one means downloads happened, and
                 // zero means nothing was found yet.
                 if (result < 0)
