@@ -409,9 +409,10 @@ namespace JaltaNo
                     FileSystemWatcher fsw = new FileSystemWatcher(dir, type);
                     // try subdirectories
                     fsw.IncludeSubdirectories = recursive;
-                    // Only creation is subscribed to; the Changed and Renamed handlers are never
-                    // attached.
+                    // Creation and renaming are subscribed to, so a video renamed from a temporary
+                    // name is found too; the Changed handler is never attached.
                     fsw.Created +=new FileSystemEventHandler(fsw_Created);
+                    fsw.Renamed +=new RenamedEventHandler(fsw_Renamed);
                     fsw.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
                     fsw.EnableRaisingEvents = true;
                     watchers.Add(fsw);

@@ -69,12 +69,15 @@ namespace Daldelia.Tests.JaltaNo
         }
 
         [Fact]
-        public void Watch_DownloadsForAVideoCopiedInUntilEnter()
+        public void Watch_DownloadsForVideosMovedOrRenamedInUntilEnter()
         {
-            var source = JaltaNoRunner.Videos(BigMovie);
+            const string episodeName = "Show.Name.S01E02.HDTV.avi";
+            var source = JaltaNoRunner.Videos(BigMovie, episodeName);
             var folder = JaltaNoRunner.Videos();
             var video = Path.Combine(folder, BigMovie);
             var subtitle = Path.Combine(folder, "The.Big.Movie.2009.DVDRip.srt");
+            var episode = Path.Combine(folder, episodeName);
+            var episodeSubtitle = Path.ChangeExtension(episode, ".srt");
 
             var result = JaltaNoRunner.Run("watch " + folder + " *.avi en" + Login, () =>
             {
@@ -82,9 +85,14 @@ namespace Daldelia.Tests.JaltaNo
                 // Moved in whole (a copy could be read half-written), afresh on a second run.
                 File.Delete(video);
                 File.Delete(subtitle);
+                File.Delete(episode);
+                File.Delete(episodeSubtitle);
                 File.Copy(Path.Combine(source, BigMovie), Path.Combine(source, "staged"), true);
                 File.Move(Path.Combine(source, "staged"), video);
-                for (int i = 0; i < 100 && !File.Exists(subtitle); i++)
+                // A download that ends by renaming its temporary file in the watched folder.
+                File.Copy(Path.Combine(source, episodeName), episode + ".part", true);
+                File.Move(episode + ".part", episode);
+                for (int i = 0; i < 100 && !(File.Exists(subtitle) && File.Exists(episodeSubtitle)); i++)
                     Thread.Sleep(200);
                 Thread.Sleep(500);
             });
@@ -92,6 +100,7 @@ namespace Daldelia.Tests.JaltaNo
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("Monitoring files in:", result.Output);
             Assert.Contains("English A.", File.ReadAllText(subtitle));
+            Assert.Contains("Show Name S01E02, English.", File.ReadAllText(episodeSubtitle));
         }
 
         [Fact]
