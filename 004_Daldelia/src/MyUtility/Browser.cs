@@ -26,10 +26,10 @@ namespace Daldelia.MyUtility
     /// <summary>
     /// Text helpers of the web calls.
     /// </summary>
-    internal static class M
+    internal static class WebText
     {
         /// <summary>URL-encodes a query value.</summary>
-        internal static string M9(string value)
+        internal static string UrlEncode(string value)
         {
             return Uri.EscapeDataString(value ?? string.Empty);
         }

@@ -2065,7 +2065,7 @@ namespace Daldelia.MyUtility
                 foreach (var param in urlArgs.Collection)
                 {
                     if (param.Value != null)
-                    { sbUrl.AppendFormat("{0}={1}&", param.Key, M.M9(param.Value.ToString())); }
+                    { sbUrl.AppendFormat("{0}={1}&", param.Key, WebText.UrlEncode(param.Value.ToString())); }
                 }
             }
 
@@ -2237,7 +2237,7 @@ namespace Daldelia.MyUtility
                 foreach (var param in urlArgs.Collection)
                 {
                     if (param.Value != null)
-                    { sbUrl.AppendFormat("{0}={1}&", param.Key, M.M9(param.Value.ToString())); }
+                    { sbUrl.AppendFormat("{0}={1}&", param.Key, WebText.UrlEncode(param.Value.ToString())); }
                 }
             }
 

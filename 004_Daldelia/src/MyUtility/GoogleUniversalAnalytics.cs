@@ -88,11 +88,11 @@ namespace Daldelia.MyUtility {
                     if (string.IsNullOrWhiteSpace(TrackingId)) {
                         throw new ArgumentException(ERR_MISSING_REQUIRED_FIELD, "TrackingId");
                     }
-                    sb.AppendFormat("&tid={0}", M.M9(TrackingId));
+                    sb.AppendFormat("&tid={0}", WebText.UrlEncode(TrackingId));
                     if (string.IsNullOrWhiteSpace(ClientId)) {
                         throw new ArgumentException(ERR_MISSING_REQUIRED_FIELD, "ClientId");
                     }
-                    sb.AppendFormat("&cid={0}", M.M9(ClientId));
+                    sb.AppendFormat("&cid={0}", WebText.UrlEncode(ClientId));
                     if (Type == HitType.NotSet) {
                         throw new ArgumentException(ERR_MISSING_REQUIRED_FIELD, "Type");
                     }
@@ -111,14 +111,14 @@ namespace Daldelia.MyUtility {
                         }
                     }
                     if (!string.IsNullOrWhiteSpace(DocumentReferrer)) {
-                        sb.AppendFormat("&dr={0}", M.M9(DocumentReferrer));
+                        sb.AppendFormat("&dr={0}", WebText.UrlEncode(DocumentReferrer));
                     }
                     if (!string.IsNullOrWhiteSpace(ScreenResolution)) {
-                        sb.AppendFormat("&sr={0}", M.M9(ScreenResolution));
+                        sb.AppendFormat("&sr={0}", WebText.UrlEncode(ScreenResolution));
                     }
                     if (UserLanguages != null && UserLanguages.Length > 0) {
                         // Languages are joined with commas and, unlike the other fields, are not
-                        // passed through M.M9.
+                        // passed through WebText.UrlEncode.
                         sb.Append("&ul=");
                         for (int i = 0; i < UserLanguages.Length; ++i) {
                             sb.AppendFormat("{0}", UserLanguages[i]);
@@ -128,16 +128,16 @@ namespace Daldelia.MyUtility {
                         }
                     }
                     if (!string.IsNullOrWhiteSpace(DocumentPath)) {
-                        sb.AppendFormat("&dp={0}", M.M9(DocumentPath));
+                        sb.AppendFormat("&dp={0}", WebText.UrlEncode(DocumentPath));
                     }
                     if (!string.IsNullOrWhiteSpace(DocumentTitle)) {
-                        sb.AppendFormat("&dt={0}", M.M9(DocumentTitle));
+                        sb.AppendFormat("&dt={0}", WebText.UrlEncode(DocumentTitle));
                     }
                     if (!string.IsNullOrWhiteSpace(CampaignMedium)) {
-                        sb.AppendFormat("&cm={0}", M.M9(CampaignMedium));
+                        sb.AppendFormat("&cm={0}", WebText.UrlEncode(CampaignMedium));
                     }
                     if (!string.IsNullOrWhiteSpace(CampaignSource)) {
-                        sb.AppendFormat("&cs={0}", M.M9(CampaignSource));
+                        sb.AppendFormat("&cs={0}", WebText.UrlEncode(CampaignSource));
                     }
                     return sb.ToString();
                 }

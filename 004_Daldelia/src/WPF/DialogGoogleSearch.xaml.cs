@@ -152,7 +152,7 @@ namespace Daldelia.WPF
 
 				// Restricts results to imdb.com; the search button stays disabled until
 				// SearchResults fires.
-				_browser.Navigate(string.Format("https://www.google.com/search?q={0}+site:imdb.com", M.M9(query)));
+				_browser.Navigate(string.Format("https://www.google.com/search?q={0}+site:imdb.com", WebText.UrlEncode(query)));
 			}
 		}
 

@@ -136,7 +136,7 @@ namespace Daldelia.WPF {
                         // Disposed by browser_SearchResults once the results have arrived.
                         var browser = new SimpleBrowser();
                         browser.SearchResults += browser_SearchResults;
-                        browser.Navigate(string.Format("https://www.google.com/search?q={0}+site:imdb.com", M.M9(tbTitle.Text)));
+                        browser.Navigate(string.Format("https://www.google.com/search?q={0}+site:imdb.com", WebText.UrlEncode(tbTitle.Text)));
                     }));
 
                 }

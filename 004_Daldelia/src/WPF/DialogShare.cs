@@ -42,7 +42,7 @@ namespace Daldelia.WPF
 
         private void btnShareFacebook_Click(object sender, RoutedEventArgs e)
         {
-            MyUtility.Browser.OpenUrl(string.Format("https://www.facebook.com/sharer/sharer.php?u={0}", MyUtility.M.M9(URL)));
+            MyUtility.Browser.OpenUrl(string.Format("https://www.facebook.com/sharer/sharer.php?u={0}", MyUtility.WebText.UrlEncode(URL)));
         }
 
         private void btnShareTwitter_Click(object sender, RoutedEventArgs e)
@@ -50,12 +50,12 @@ namespace Daldelia.WPF
             // Only the Twitter text turns the product name into a hashtag. Replace changes every
             // occurrence of "Daldelia" in the tagline.
             string tagline = TAGLINE.Replace("Daldelia", "#Daldelia");
-            MyUtility.Browser.OpenUrl(string.Format("https://twitter.com/share?text={0}&url={1}", MyUtility.M.M9(tagline), MyUtility.M.M9(URL)));
+            MyUtility.Browser.OpenUrl(string.Format("https://twitter.com/share?text={0}&url={1}", MyUtility.WebText.UrlEncode(tagline), MyUtility.WebText.UrlEncode(URL)));
         }
 
         private void btnShareReddit_Click(object sender, RoutedEventArgs e)
         {
-            MyUtility.Browser.OpenUrl(string.Format("http://www.reddit.com/submit?url={0}&title={1}", MyUtility.M.M9(URL), MyUtility.M.M9(TAGLINE)));
+            MyUtility.Browser.OpenUrl(string.Format("http://www.reddit.com/submit?url={0}&title={1}", MyUtility.WebText.UrlEncode(URL), MyUtility.WebText.UrlEncode(TAGLINE)));
         }
 
         private void btnShareEmail_Click(object sender, RoutedEventArgs e)
@@ -67,12 +67,12 @@ namespace Daldelia.WPF
 
         private void btnShareDigg_Click(object sender, RoutedEventArgs e)
         {
-            MyUtility.Browser.OpenUrl(string.Format("http://digg.com/submit?url={0}&title={1}", MyUtility.M.M9(URL), MyUtility.M.M9(TAGLINE)));
+            MyUtility.Browser.OpenUrl(string.Format("http://digg.com/submit?url={0}&title={1}", MyUtility.WebText.UrlEncode(URL), MyUtility.WebText.UrlEncode(TAGLINE)));
         }
 
         private void btnShareDelicious_Click(object sender, RoutedEventArgs e)
         {
-            MyUtility.Browser.OpenUrl(string.Format("http://del.icio.us/post?url={0}", MyUtility.M.M9(URL)));
+            MyUtility.Browser.OpenUrl(string.Format("http://del.icio.us/post?url={0}", MyUtility.WebText.UrlEncode(URL)));
         }
     }
 }

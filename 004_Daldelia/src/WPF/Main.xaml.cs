@@ -358,7 +358,7 @@ namespace Daldelia.WPF
         {
             if (string.IsNullOrWhiteSpace(username))
                 return url;
-            return string.Format("{0}{1}user={2}", url, url.Contains("?") ? "&" : "?", M.M9(username));
+            return string.Format("{0}{1}user={2}", url, url.Contains("?") ? "&" : "?", WebText.UrlEncode(username));
         }
 
         #endregion
