@@ -69,6 +69,7 @@ namespace JaltaNo
         static List<DirectoryInfo> _ignoreDirectories;
         static Daldelia.Lib.Types.EventHandler.WriteLogHandler _writeLogHandler;
         static bool? _isRunningOnMono = null;
+        static readonly object _watchLock = new object();
         #endregion
 
         #region Properties
@@ -408,9 +409,10 @@ namespace JaltaNo
                     FileSystemWatcher fsw = new FileSystemWatcher(dir, type);
                     // try subdirectories
                     fsw.IncludeSubdirectories = recursive;
-                    // Only creation is subscribed to; the Changed and Renamed handlers are never
-                    // attached.
+                    // Creation and renaming are subscribed to, so a video renamed from a temporary
+                    // name is found too; the Changed handler is never attached.
                     fsw.Created +=new FileSystemEventHandler(fsw_Created);
+                    fsw.Renamed +=new RenamedEventHandler(fsw_Renamed);
                     fsw.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
                     fsw.EnableRaisingEvents = true;
                     watchers.Add(fsw);
@@ -508,9 +510,11 @@ namespace JaltaNo
             int result = -1;
             while (true)
             {
-                // Runs for the single file, with guessing as configured, skipRecentlySearched on,
-                // downloadOnlyLinked off, and the banner suppressed.
-                result = Program.DownloadBatchInternal(null, null, _argLanguages, false, _argPriority, _argUsername, _argPassword, _argAlwaysAppendLanguageCode, _argEncoding, _argSmartDownload, _argLogPath, _argLogLevel, _argReduceLanguageDownloads, _argLinkedSubtitlesHavePriority, false, _argGuessTitle, fullPath, true, false, false);
+                // Runs for the single file, with guessing as configured, skipRecentlySearched on
+                // for the first attempt only, downloadOnlyLinked off, and the banner suppressed.
+                // Watcher threads run one at a time because the search history is shared.
+                lock (_watchLock)
+                    result = Program.DownloadBatchInternal(null, null, _argLanguages, false, _argPriority, _argUsername, _argPassword, _argAlwaysAppendLanguageCode, _argEncoding, _argSmartDownload, _argLogPath, _argLogLevel, _argReduceLanguageDownloads, _argLinkedSubtitlesHavePriority, false, _argGuessTitle, fullPath, totalAttempts == 0, false, false);
                 // A negative result means an error, a positive one means downloads happened, and
                 // zero means nothing was found yet.
                 if (result < 0)

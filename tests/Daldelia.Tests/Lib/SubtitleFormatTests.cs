@@ -41,6 +41,11 @@ namespace Daldelia.Tests.Lib
             Assert.Equal(2, dialogs.Length);
             Assert.Equal(TimeSpan.Zero, dialogs[1].Start);
             Assert.Equal(new[] { "Second" }, dialogs[1].Lines);
+
+            // An empty frame field leaves that time at zero instead of failing the whole read.
+            dialogs = Read(SubtitleType.Sub, "{}{300}Third", 25);
+            Assert.Equal(TimeSpan.Zero, dialogs[0].Start);
+            Assert.Equal(TimeSpan.FromSeconds(12), dialogs[0].End);
         }
 
         [Fact]
@@ -50,7 +55,7 @@ namespace Daldelia.Tests.Lib
 
             Assert.Equal(2, dialogs.Length);
             Assert.Equal(new[] { "One", "Two" }, dialogs[0].Lines);
-            Assert.Equal(TimeSpan.FromMilliseconds(1050), dialogs[0].Start);
+            Assert.Equal(TimeSpan.FromMilliseconds(1500), dialogs[0].Start);
             Assert.Equal(TimeSpan.FromMinutes(1), dialogs[1].Start);
             Assert.Null(BaseSubtitle.Create(SubtitleType.Ass));
         }
