@@ -15,6 +15,8 @@ namespace Daldelia.MyUtility
         private static readonly object _locker = new object();
         private static SettingsCloud _provider;
         private static SettingsLocal _providerLocal;
+        /// <summary>The load of the local settings in progress, or the last one; see TryEnsureLocalSettingsLoadedAsync.</summary>
+        private static System.Threading.Tasks.Task _localLoading;
 
         // Warning CA1810:InitializeReferenceTypeStaticFieldsInline
         static SettingsProvider()
@@ -125,6 +127,7 @@ namespace Daldelia.MyUtility
 
                 _provider = new SettingsCloud();
                 _providerLocal = new SettingsLocal();
+                _localLoading = null;
             }
         }
 
@@ -139,11 +142,23 @@ namespace Daldelia.MyUtility
             catch { }
         }
 
+        /// <summary>
+        /// Start-up asks from several threads at once (App, the theme, the sign-in): they share the load in progress,
+        /// so the file is read and the store written once. A call after it has ended starts LoadAsync again, which
+        /// returns at once when the load succeeded and tries again when it failed.
+        /// </summary>
         public static async System.Threading.Tasks.Task TryEnsureLocalSettingsLoadedAsync()
         {
             try
             {
-                await _providerLocal.LoadAsync(null);
+                System.Threading.Tasks.Task loading;
+                lock (_locker)
+                {
+                    if (_localLoading == null || _localLoading.IsCompleted)
+                        _localLoading = _providerLocal.LoadAsync(null);
+                    loading = _localLoading;
+                }
+                await loading;
             }
             catch { }
         }
