@@ -146,6 +146,22 @@ namespace Utility.Video
         }
 
         /// <summary>
+        /// Ends unrar after reading its output failed, so it is not left blocked on a pipe nobody reads.
+        /// </summary>
+        private static void KillAfterFailure(Process proceso)
+        {
+            try
+            {
+                // the process may already have exited
+                proceso.Kill();
+            }
+            catch
+            {
+            }
+            proceso.Dispose();
+        }
+
+        /// <summary>
         /// Runs a hidden process and returns all its standard output, or null if it could not start
         /// or anything threw.
         /// </summary>
@@ -331,15 +347,7 @@ namespace Utility.Video
                 }
                 catch
                 {
-                    try
-                    {
-                        // the process may already have exited
-                        proceso.Kill();
-                    }
-                    catch
-                    {
-                    }
-                    proceso.Dispose();
+                    KillAfterFailure(proceso);
                     throw;
                 }
                 finally
@@ -684,15 +692,7 @@ namespace Utility.Video
                     }
                     catch
                     {
-                        try
-                        {
-                            // the process may already have exited
-                            proceso.Kill();
-                        }
-                        catch
-                        {
-                        }
-                        proceso.Dispose();
+                        KillAfterFailure(proceso);
                         throw;
                     }
                     finally
