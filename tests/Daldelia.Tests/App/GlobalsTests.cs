@@ -5,6 +5,9 @@ using Xunit;
 
 namespace Daldelia.Tests.App
 {
+    // In the "App" collection so the password test never runs beside SettingsTests': on a machine where Mono has no
+    // user key yet, two threads encrypting at once each make a key, and the one saved last can't read the other's text.
+    [Collection("App")]
     public class GlobalsTests
     {
         [Fact]
