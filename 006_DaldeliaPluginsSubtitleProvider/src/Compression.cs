@@ -153,7 +153,10 @@ namespace Daldelia.Plugins.SubtitleProvider
                 return value == null || value.IndexOf('"') < 0;
             }
 
-            protected static string Exec(string args)
+            /// <summary>
+            /// unrar's output as text, or copied as it is into output when one is given.
+            /// </summary>
+            protected static string Exec(string args, Stream output = null)
             {
                 try
                 {
@@ -170,6 +173,12 @@ namespace Daldelia.Plugins.SubtitleProvider
                     Process p = Process.Start(psi);
                     if (p != null)
                     {
+                        if (output != null)
+                        {
+                            p.StandardOutput.BaseStream.CopyTo(output);
+                            return string.Empty;
+                        }
+
                         stdout = p.StandardOutput.ReadToEnd();
                         return stdout;
                     }
@@ -230,13 +239,11 @@ namespace Daldelia.Plugins.SubtitleProvider
                         return null;
                     }
 
-                    string stdout = Exec(string.Format(@"p -inul ""{0}"" ""{1}""", archive, file));
-                    List<byte> b = new List<byte>();
-                    byte[] utf8preamble = System.Text.Encoding.UTF8.GetPreamble();
-                    byte[] data = System.Text.Encoding.UTF8.GetBytes(stdout);
-                    b.AddRange(utf8preamble);
-                    b.AddRange(data);
-                    return b.ToArray();
+                    // The file's own bytes: a subtitle keeps its code page, a binary file stays whole.
+                    using (MemoryStream data = new MemoryStream())
+                    {
+                        return Exec(string.Format(@"p -inul ""{0}"" ""{1}""", archive, file), data) == null ? null : data.ToArray();
+                    }
                 }
                 catch
                 {

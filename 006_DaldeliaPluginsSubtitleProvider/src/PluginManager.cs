@@ -94,7 +94,7 @@ namespace Daldelia.Plugins.SubtitleProvider
             string baseUrl = a[2] as string;
             if (string.IsNullOrEmpty(baseUrl))
             {
-                baseUrl = "http://www.plugin-updates.example";
+                baseUrl = "https://www.plugin-updates.example";
             }
             baseUrl = baseUrl.TrimEnd('/');
 

@@ -1581,7 +1581,7 @@ namespace Daldelia.MyUtility
                         }
 
                         LogInParser(username, password, true, obj, completedHandle, finalizer);
-                    }, false, true, false, null, true);
+                    }, true, false, false, null, true);
             }
             catch (Exception ex)
             {
@@ -1649,7 +1649,7 @@ namespace Daldelia.MyUtility
                         }
 
                         LogInParser(username, password, true, obj, completedHandle, finalizer);
-                    }, false, true, false, null, true);
+                    }, true, false, false, null, true);
             }
             catch (Exception ex)
             {
@@ -1689,7 +1689,7 @@ namespace Daldelia.MyUtility
                         }
 
                         LogInGParser(obj, completedHandle, finalizer);
-                    }, false, true, false, null);
+                    }, true, false, false, null);
             }
             catch (Exception ex)
             {
@@ -1832,6 +1832,7 @@ namespace Daldelia.MyUtility
                     string password = SettingsProvider.Properties.Password;
                     string thirdPartySession = SettingsProvider.Properties.ThirdPartySessionId;
 
+                    bool retried = false;
                     if (!string.IsNullOrWhiteSpace(username) && !string.IsNullOrWhiteSpace(password))
                     {
                         LogInSync(username, password, thirdPartySession, args =>
@@ -1848,9 +1849,17 @@ namespace Daldelia.MyUtility
                                     }
 
                                     res = DoRestPostInternal(method, urlArgs, postArgs, responseHandler, useSecureConnection, fastCall, false, timeout, fastSerialization);
+                                    retried = true;
                                 }
                             }
                         }, null, null);
+                    }
+
+                    // No new sign-in: the caller's handler hears of the expired session.
+                    if (!retried && responseHandler != null)
+                    {
+                        responseHandler(res);
+                        res = null;
                     }
                 }
 
@@ -1924,9 +1933,10 @@ namespace Daldelia.MyUtility
                         string password = SettingsProvider.Properties.Password;
                         string thirdPartySession = SettingsProvider.Properties.ThirdPartySessionId;
 
+                        Task<JObject> retry = null;
                         if (!string.IsNullOrWhiteSpace(username) && !string.IsNullOrWhiteSpace(password))
                         {
-                            await LogInAsync(username, password, thirdPartySession, async args =>
+                            await LogInAsync(username, password, thirdPartySession, args =>
                             {
                                 if (args != null)
                                 {
@@ -1939,10 +1949,21 @@ namespace Daldelia.MyUtility
                                             postArgs.Collection["session"] = args.Session;
                                         }
 
-                                        res = await DoRestPostInternalAsync(method, urlArgs, postArgs, responseHandler, useSecureConnection, fastCall, false, timeout, fastSerialization);
+                                        retry = DoRestPostInternalAsync(method, urlArgs, postArgs, responseHandler, useSecureConnection, fastCall, false, timeout, fastSerialization);
                                     }
                                 }
                             }, null, null);
+                        }
+
+                        // The call is made again after a new sign-in; else the caller's handler hears of the expired session.
+                        if (retry != null)
+                        {
+                            res = await retry;
+                        }
+                        else if (responseHandler != null)
+                        {
+                            responseHandler(res);
+                            res = null;
                         }
                     }
 

@@ -305,10 +305,10 @@ namespace Daldelia.MyUtility
 
             var tabSearch = Globals.MainForm.tabSearch;
 
-            // The search tab is shared UI state, so searches are serialized. Invoke blocks until
-            // the UI work is queued, but the download callbacks may finish after the lock is
-            // released.
+            // The search tab is shared UI state, so searches are serialized: the lock is held until
+            // the search and its downloads have ended.
             lock (_searchLocker)
+            using (var searchEnded = new ManualResetEvent(false))
             {
                 // mark as handled
                 lock (_handledFiles)
@@ -345,15 +345,21 @@ namespace Daldelia.MyUtility
 
                                        // Counts successful downloads across all languages. Zero
                                        // downloads leads to a retry.
-                                       DownloadLanguage(new Queue<SubtitleLanguage>(languages), new SubtitleStats() { Downloads = 0 }, stats => OnSearchAndDownloadCompleted(file, stats));
+                                       DownloadLanguage(new Queue<SubtitleLanguage>(languages), new SubtitleStats() { Downloads = 0 }, stats =>
+                                       {
+                                           OnSearchAndDownloadCompleted(file, stats);
+                                           searchEnded.Set();
+                                       });
                                         
                                     }
                                     else
                                     {
                                         OnSearchAndDownloadCompleted(file, null);
+                                        searchEnded.Set();
                                     }
                                 });
                         }));                    
+                    searchEnded.WaitOne();
                 }
                 catch
                 {

@@ -775,8 +775,8 @@ namespace Daldelia.WPF
 
             private void SearchNextFile()
             {
-                // When a directory is exhausted, the search moves on to the next one. This
-                // recursion chains files and directories until the list ends.
+                // When a directory is exhausted, the search moves on to the next one. These
+                // calls chain files and directories until the list ends.
                 if (_currentFile >= _files.Length)
                 {
                     SearchNextDir();
@@ -805,7 +805,9 @@ namespace Daldelia.WPF
                 }
 
                 UpdateProgress();
-                Search(file);
+                // On a pool thread of its own: a file skipped at once calls back here, and thousands of them in a row
+                // would otherwise each go a call deeper.
+                Task.Run(() => Search(file));
             }
 
             private static IEnumerable<FileInfo> GetFilesByExtensions(DirectoryInfo dir, string filter, params string[] extensions)

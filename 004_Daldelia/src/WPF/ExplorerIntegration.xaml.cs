@@ -88,10 +88,9 @@ namespace Daldelia.WPF
                 imgExplorer.Height = 122.25;
                 imgExplorer.StretchDirection = StretchDirection.Both;
                 imgExplorer.Stretch = System.Windows.Media.Stretch.UniformToFill;
+                System.Windows.Media.RenderOptions.SetBitmapScalingMode(this.imgExplorer, System.Windows.Media.BitmapScalingMode.HighQuality);
             });
             MyUtil.WpfUtility.SetVisibility(this.tbExplorerTip, Visibility.Collapsed);
-
-            System.Windows.Media.RenderOptions.SetBitmapScalingMode(this.imgExplorer, System.Windows.Media.BitmapScalingMode.HighQuality);
         }
 
         /// <summary>
